@@ -1,0 +1,25 @@
+using DbUtil.Entities;
+
+namespace JalteRix.Data;
+
+public interface IAuditData
+{
+    /// <summary>
+    /// Holds the exception from the last failed audit store access, or null.
+    /// </summary>
+    Exception? lastDbException { get; }
+    Task<DbAccessStatus> LoggingDbIsAvailableAsync();
+    Task InsertAsync(AuditEntry entry);
+    /// <summary>
+    /// Filters that are null are ignored; offset and limit page the results.
+    /// </summary>
+    Task<List<Dictionary<string, object?>>> GetLogsAsync(
+        string? userId, string? connectionId, string? queryType, string? status,
+        string? fromDate, int offset, int limit, string? search = null);
+    /// <summary>
+    /// Takes the same filters as GetLogsAsync without paging, for computing page counts.
+    /// </summary>
+    Task<int> GetLogsCountAsync(
+        string? userId, string? connectionId, string? queryType, string? status,
+        string? fromDate, string? search = null);
+}

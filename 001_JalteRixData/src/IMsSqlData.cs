@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace JalteRix.Data;
+
+public interface IMsSqlData
+{
+    bool IsMsSqlConnString(string connString);
+    Task<DataTable> ExecuteAsync(string connString, string sql);
+}

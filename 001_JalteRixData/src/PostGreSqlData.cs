@@ -1,0 +1,110 @@
+using System.Collections.Concurrent;
+using System.Data;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.Configuration;
+using Npgsql;
+
+namespace JalteRix.Data
+{
+    /// <summary>JalteRix 資料庫操作類別 (PostgreSQL 版) - 實作 IPostGreSqlData</summary>
+    public class PostGreSqlData : IPostGreSqlData
+    {
+        private readonly int _queryTimeout;
+
+        // 快取:原始連線字串 -> Normalize 後的 dsn。
+        // 同 dsn 只算一次字串處理,之後直接查快取。
+        private readonly ConcurrentDictionary<string, string> _normalizeCache = new(StringComparer.Ordinal);
+
+        //並發查詢 (Single-Flight)
+        private readonly ConcurrentDictionary<string, Lazy<Task>> _singleFlight = new();
+
+        public PostGreSqlData(IConfiguration configuration)
+        {
+            _queryTimeout = configuration.GetValue<int?>(k.QrTimeout) ?? 1000;
+        }
+
+        public async Task<DataTable> QueryRows_Sync(string sql, string connectionString, CancellationToken ct = default)
+        {
+            var dsn = _normalizeCache.GetOrAdd(connectionString, Normalize);
+
+            Lazy<Task> lazy = _singleFlight.GetOrAdd(dsn, static x => new Lazy<Task>(() => Init_Sync(x), LazyThreadSafetyMode.ExecutionAndPublication));
+            await lazy.Value;
+            return await QueryRows(sql, dsn, _queryTimeout, ct);
+        }
+
+        private static async Task Init_Sync(string dsn)
+        {
+            await using var conn = new NpgsqlConnection(dsn);
+            await conn.OpenAsync();
+        }
+
+        private static async Task<DataTable> QueryRows(string sql, string connectionString, int MaxRows, CancellationToken ct = default)
+        {
+            var DataTable1 = new DataTable();
+            await using var conn = new NpgsqlConnection(connectionString);
+            await conn.OpenAsync(ct);
+            await using var tx = await conn.BeginTransactionAsync(ct);
+            await using (var readOnly = new NpgsqlCommand("SET TRANSACTION READ ONLY", conn, tx))
+                await readOnly.ExecuteNonQueryAsync(ct);
+            await using var cmd = new NpgsqlCommand(sql, conn, tx);
+            await using var reader = await cmd.ExecuteReaderAsync(ct);
+
+            for (var i = 0; i < reader.FieldCount; i++)
+                DataTable1.Columns.Add(reader.GetName(i));
+
+            for (var rc = 0; await reader.ReadAsync(ct) && rc < MaxRows; rc++)
+            {
+                var row = DataTable1.NewRow();
+                for (var i = 0; i < reader.FieldCount; i++)
+                    row[i] = reader.IsDBNull(i) ? DBNull.Value : reader[i];
+                DataTable1.Rows.Add(row);
+            }
+            return DataTable1;
+        }
+
+        private static string Normalize(string dsn)
+        {
+            // 若沒有 CharacterSet 則補上
+            if (!dsn.Contains(k.CharsetKey, StringComparison.OrdinalIgnoreCase))
+                dsn = dsn.TrimEnd(';') + k.DbChsetVal;
+
+            return dsn;
+        }
+
+        public bool IsSafeSql(string sql)
+        {
+            string trimmed = sql.Trim();
+            if (!Regex.IsMatch(trimmed, @"^\s*(SELECT|WITH)\b", RegexOptions.IgnoreCase))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"\bINTO\s+OUTFILE\b", RegexOptions.IgnoreCase))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"\bLOAD_FILE\b", RegexOptions.IgnoreCase))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"\bINTO\s+DUMPFILE\b", RegexOptions.IgnoreCase))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"\bEXEC\b|\bEXECUTE\b", RegexOptions.IgnoreCase))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"--|/\*|\*/", RegexOptions.IgnoreCase))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"\bSLEEP\s*\(|\bBENCHMARK\s*\(", RegexOptions.IgnoreCase))
+                return false;
+
+            if (trimmed.TrimEnd(';').Contains(';'))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"\b(INSERT|UPDATE|DELETE|MERGE|TRUNCATE|COPY)\b", RegexOptions.IgnoreCase))
+                return false;
+
+            if (Regex.IsMatch(trimmed, @"\b(PG_SLEEP\w*|PG_READ_FILE|PG_READ_BINARY_FILE|PG_LS_DIR|LO_IMPORT|LO_EXPORT|DBLINK\w*)\b", RegexOptions.IgnoreCase))
+                return false;
+
+            return true;
+        }
+    }
+}
