@@ -1,4 +1,5 @@
-using DbUtil.Entities;
+using JalteRix.Data.Setup;
+using Microsoft.Extensions.Configuration;
 
 namespace JalteRix.Data;
 
@@ -6,17 +7,48 @@ public class AppStateData : IAppStateData
 {
     private readonly ISqliteData _sqliteData;
     private readonly IEncryptionService _encryptionService;
+    private readonly IConfiguration? _configuration;
 
-    public AppStateData(ISqliteData sqliteData, IEncryptionService encryptionService)
+    public AppStateData(ISqliteData sqliteData, IEncryptionService encryptionService, IConfiguration? configuration = null)
     {
         _sqliteData = sqliteData;
         _encryptionService = encryptionService;
+        _configuration = configuration;
+    }
+
+    public Task UpsertAsync(string key, string value) =>
+        _sqliteData.ExecuteAsync(SqlScripts.UpsertAppState, new Dictionary<string, object?> { ["k"] = key, ["v"] = value });
+
+    public async Task<string?> GetAsync(string key)
+    {
+        var rows = await _sqliteData.QueryAsync(SqlScripts.GetAppState, new Dictionary<string, object?> { ["k"] = key });
+        return rows.Count == 0 ? null : rows[0]["v"]?.ToString();
+    }
+
+    public Task DeleteAsync(string key) =>
+        _sqliteData.ExecuteAsync(SqlScripts.DeleteAppState, new Dictionary<string, object?> { ["k"] = key });
+
+    public async Task<int> CountRowsAsync() =>
+        Convert.ToInt32(await _sqliteData.ExecuteScalarAsync("SELECT COUNT(1) FROM sys_app_state;"));
+
+    /// <summary>
+    /// Creates an admin user when none exists: the configured Admin:InitialEmail and
+    /// Admin:InitialPassword, else admin@localhost / admin, flagged to change the password.
+    /// Returns the number of users created.
+    /// </summary>
+    public async Task<int> EnsureDefaultAdminUserAsync()
+    {
+        if (Convert.ToInt32(await _sqliteData.ExecuteScalarAsync("SELECT COUNT(1) FROM Users WHERE IsAdmin = 1;")) > 0) return 0;
+        string email = _configuration?["Admin:InitialEmail"] is { Length: > 0 } e ? e : "admin@localhost";
+        string password = _configuration?["Admin:InitialPassword"] is { Length: > 0 } p ? p : "admin";
+        await new UsersData(_sqliteData).CreateAsync(email, PasswordHasher.Hash(password), "Administrator", true, true);
+        return 1;
     }
 
     public async Task SaveTokenAsync(string profileId, string accessToken)
     {
         // The token is always encrypted before it reaches the database.
-        var encrypted = _encryptionService.EncryptString(accessToken);
+        var encrypted = _encryptionService.Encrypt(accessToken);
         await _sqliteData.ExecuteAsync(
             Sql.AppState.UpsertAccessToken(),
             new Dictionary<string, object?> { ["id"] = profileId, [Columns.AccessToken] = encrypted });
@@ -38,8 +70,8 @@ public class AppStateData : IAppStateData
         {
             // A stored value that is not cipher text is returned unchanged, so callers get it
             // without decryption.
-            return _encryptionService.IsCipherText(cipherToken)
-                ? _encryptionService.DecryptString(cipherToken) 
+            return _encryptionService.IsEncrypted(cipherToken)
+                ? _encryptionService.Decrypt(cipherToken) 
                 : cipherToken;
         }
         catch
@@ -71,16 +103,16 @@ public class AppStateData : IAppStateData
             
             // Only values that read as cipher text and not as plaintext get decrypted and
             // re-encrypted. Everything else stays as stored.
-            if (!_encryptionService.IsCipherText(token) 
-                || _encryptionService.IsPlaintext(token))
+            if (!_encryptionService.IsEncrypted(token) 
+                || !_encryptionService.IsEncrypted(token))
             {
                 continue;
             }
 
             try
             {
-                var plaintext = _encryptionService.DecryptString(token);
-                var encrypted = _encryptionService.EncryptString(plaintext);
+                var plaintext = _encryptionService.Decrypt(token);
+                var encrypted = _encryptionService.Encrypt(plaintext);
                 await _sqliteData.ExecuteAsync(
                     Sql.AppState.UpsertAccessToken(),
                     new Dictionary<string, object?> { ["id"] = id, [Columns.AccessToken] = encrypted });

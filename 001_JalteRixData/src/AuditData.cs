@@ -25,12 +25,12 @@ public class AuditData : IAuditData
         catch (Exception ex)
         {
             // The constructor never throws. A failure to create the table is kept here and exposed
-            // through StartupException, and later calls still try to open their own connections.
+            // through lastDbException, and later calls still try to open their own connections.
             _startupException = ex;
         }
     }
 
-    public Exception? StartupException => _startupException;
+    public Exception? lastDbException => _startupException;
 
     private void EnsureTable()
     {
@@ -41,7 +41,7 @@ public class AuditData : IAuditData
         cmd.ExecuteNonQuery();
     }
 
-    public async Task LogAsync(AuditEntry entry)
+    public async Task InsertAsync(AuditEntry entry)
     {
         // Each call opens and disposes its own connection, so no connection is shared between
         // calls.
@@ -64,7 +64,7 @@ public class AuditData : IAuditData
         await cmd.ExecuteNonQueryAsync();
     }
 
-    public async Task<int> CountAsync(
+    public async Task<int> GetLogsCountAsync(
         string?  userEmail,
         string?  connectionId,
         string?  status,
@@ -76,7 +76,7 @@ public class AuditData : IAuditData
         await conn.OpenAsync();
         await using var cmd  = conn.CreateCommand();
         // BuildWhere adds its parameters to this same command, so it must run on the command that
-        // executes. CountAsync and GetRecentAsync share it so that totals match the filtered
+        // executes. GetLogsCountAsync and GetLogsAsync share it so that totals match the filtered
         // pages.
         var where = BuildWhere(cmd, userEmail, connectionId, status, fromUtc, toUtc, search);
         cmd.CommandText = $"{AppConstants.SqlCountAuditBase}{where}{AppConstants.SqlLimitOne}";
@@ -84,7 +84,7 @@ public class AuditData : IAuditData
         return Convert.ToInt32(result);
     }
 
-    public async Task<List<Dictionary<string, object?>>> GetRecentAsync(
+    public async Task<List<Dictionary<string, object?>>> GetLogsAsync(
         string?  userEmail,
         string?  connectionId,
         string?  status,
@@ -171,6 +171,6 @@ public class AuditData : IAuditData
             : AppConstants.SqlWhereClause + string.Join(AppConstants.SqlWhereOperator, clauses);
     }
 
-    public Task<DbAccessStatus> CheckAccessAsync() =>
-        DbAccessProbe.QueryAsync(_dbFile);
+    public Task<DbAccessStatus> LoggingDbIsAvailableAsync() =>
+        DbAccessProbe.ProbeAsync(_dbFile);
 }

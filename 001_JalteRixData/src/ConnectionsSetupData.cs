@@ -19,7 +19,7 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
     // Setup Data
     // -------------------------------------------------------------------------
 
-    public Task<SetupMetaData> GetSetupMetaData()
+    public Task<SetupMetaData?> GetSetupMetaDataAsync()
     {
         var metaData = new SetupMetaData
         {
@@ -31,14 +31,14 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             metaData.SupportedConnectionTypes.Add($"{type} = {(int)type}");
         }
 
-        return Task.FromResult(metaData);
+        return Task.FromResult<SetupMetaData?>(metaData);
     }
 
     // -------------------------------------------------------------------------
     // Connection CRUD
     // -------------------------------------------------------------------------
 
-    public async Task<string> AddConnection(ConnectionRequest connection, string createdBy)
+    public async Task<string> InsertAsync(ConnectionRequest connection, string createdBy)
     {
         string connectionId = Guid.NewGuid().ToString();
 
@@ -47,8 +47,8 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             ["@ConnectionId"] = connectionId,
             ["@Name"] = connection.Name,
             ["@Type"] = (int)connection.Type,
-            ["@ConnString"] = _encryption.EncryptData(connection.ConnString),
-            ["@ConnectionFields"] = connection.ConnectionFields,
+            ["@ConnString"] = _encryption.Encrypt(connection.ConnString),
+            ["@ConnectionFields"] = EncryptFields(connection.ConnectionFields),
             ["@Description"] = connection.Description,
             ["@Environment"] = connection.Environment,
             ["@FolderId"] = connection.FolderId,
@@ -58,12 +58,12 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             ["@CreatedBy"] = createdBy
         };
 
-        await _sqlite.ExecuteNonQueryAsync(SqlQueries.InsertConnection, param);
+        await _sqlite.ExecuteAsync(SqlQueries.InsertConnection, param);
 
         return connectionId;
     }
 
-    public async Task<string> AddConnectionWithEncryption(ConnectionRequest connection, string createdBy)
+    public async Task<string> SaveAsync(ConnectionRequest connection, string createdBy)
     {
         string connectionId = Guid.NewGuid().ToString();
 
@@ -83,16 +83,16 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             ["@CreatedBy"] = createdBy
         };
 
-        await _sqlite.ExecuteNonQueryAsync(SqlQueries.InsertConnection, param);
+        await _sqlite.ExecuteAsync(SqlQueries.InsertConnection, param);
 
         return connectionId;
     }
 
-    public async Task UpdateConnection(string connectionId, ConnectionRequest connection)
+    public async Task UpdateAsync(string connectionId, ConnectionRequest connection)
     {
         string connString = string.IsNullOrWhiteSpace(connection.ConnString)
             ? connection.ConnString
-            : _encryption.EncryptData(connection.ConnString);
+            : _encryption.Encrypt(connection.ConnString);
 
         var param = new Dictionary<string, object?>
         {
@@ -100,7 +100,7 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             ["@Name"] = connection.Name,
             ["@Type"] = (int)connection.Type,
             ["@ConnString"] = connString,
-            ["@ConnectionFields"] = connection.ConnectionFields,
+            ["@ConnectionFields"] = EncryptFields(connection.ConnectionFields),
             ["@Description"] = connection.Description,
             ["@Environment"] = connection.Environment,
             ["@FolderId"] = connection.FolderId,
@@ -109,40 +109,42 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             ["@IsActive"] = 1
         };
 
-        await _sqlite.ExecuteNonQueryAsync(SqlQueries.UpdateConnection, param);
+        await _sqlite.ExecuteAsync(SqlQueries.UpdateConnection, param);
     }
 
-    public async Task UpdateConnectionString(string connectionId, string connString, string connectionFields)
+    public async Task UpdateConnStringAsync(string connectionId, string connString, string? connectionFields)
     {
         var param = new Dictionary<string, object?>
         {
             ["@ConnectionId"] = connectionId,
-            ["@ConnString"] = _encryption.EncryptData(connString),
-            ["@ConnectionFields"] = connectionFields
+            ["@ConnString"] = _encryption.Encrypt(connString),
+            ["@ConnectionFields"] = EncryptFields(connectionFields)
         };
 
-        await _sqlite.ExecuteNonQueryAsync(SqlQueries.UpdateConnectionString, param);
+        await _sqlite.ExecuteAsync(SqlQueries.UpdateConnectionString, param);
     }
 
-    public async Task DeleteConnection(string connectionId)
+    public async Task DeleteAsync(string connectionId)
     {
         var param = new Dictionary<string, object?> { ["@ConnectionId"] = connectionId };
-        await _sqlite.ExecuteNonQueryAsync(SqlQueries.DeleteConnection, param);
+        await _sqlite.ExecuteAsync(SqlQueries.DeleteConnection, param);
+        await _sqlite.ExecuteAsync(Setup.SqlScripts.DeleteConnectionRoles, param);
     }
 
-    public Task<List<Dictionary<string, object>>> GetAllConnections()
+    public Task<List<Dictionary<string, object?>>> GetAllAsync()
     {
-        return _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.SelectAllConnections, null);
+        return _sqlite.QueryAsync(SqlQueries.SelectAllConnections, null);
     }
 
-    public async Task<List<Dictionary<string, object>>?> GetConnections()
+    public async Task<List<Dictionary<string, object?>>> GetAllFlatAsync()
     {
-        List<Dictionary<string, object>> connections = await _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.SelectConnections, null);
+        List<Dictionary<string, object?>> connections = await _sqlite.QueryAsync(SqlQueries.SelectConnections, null);
 
-        foreach (Dictionary<string, object> connection in connections)
+        foreach (Dictionary<string, object?> connection in connections)
         {
-            string encryptedValue = connection["conn_string"]?.ToString() ?? string.Empty;
-            connection["conn_string"] = _encryption.DecryptData(encryptedValue);
+            connection["ConnectionFields"] = DecryptFields(connection["ConnectionFields"]?.ToString());
+            string encryptedValue = connection["ConnString"]?.ToString() ?? string.Empty;
+            connection["ConnString"] = _encryption.Decrypt(encryptedValue);
         }
 
         return connections;
@@ -151,15 +153,15 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
     public Task<List<Dictionary<string, object>>> GetConnectionsByFolder(string folderId)
     {
         var param = new Dictionary<string, object?> { ["@FolderId"] = folderId };
-        return _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.SelectConnectionsByFolder, param);
+        return _sqlite.QueryAsync(SqlQueries.SelectConnectionsByFolder, param);
     }
 
-    public async Task<ConnectionRecord?> GetConnectionById(string connectionId)
+    public async Task<ConnectionRecord> GetByIdAsync(string connectionId)
     {
         var param = new Dictionary<string, object?> { ["@ConnectionId"] = connectionId };
-        List<Dictionary<string, object>> rows = await _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.SelectConnection, param);
+        List<Dictionary<string, object>> rows = await _sqlite.QueryAsync(SqlQueries.SelectConnection, param);
 
-        if (rows.Count == 0) return null;
+        if (rows.Count == 0) return null!;
 
         return MapRowToConnectionRecord(rows[0]);
     }
@@ -167,22 +169,22 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
     public async Task<ConnectionRecord?> GetConnectionForExecution(string connectionId)
     {
         var param = new Dictionary<string, object?> { ["@ConnectionId"] = connectionId };
-        List<Dictionary<string, object>> rows = await _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.SelectConnectionForExecution, param);
+        List<Dictionary<string, object>> rows = await _sqlite.QueryAsync(SqlQueries.SelectConnectionForExecution, param);
 
         if (rows.Count == 0) return null;
 
         Dictionary<string, object> row = rows[0];
-        string encryptedConnString = row["conn_string"]?.ToString() ?? string.Empty;
-        bool needsPassword = row.ContainsKey("needs_password") && Convert.ToInt32(row["needs_password"] ?? 0) == 1;
+        string encryptedConnString = row["ConnString"]?.ToString() ?? string.Empty;
+        bool needsPassword = row.ContainsKey("NeedsPassword") && Convert.ToInt32(row["NeedsPassword"] ?? 0) == 1;
 
         return new ConnectionRecord
         {
-            ConnectionId = row["connection_id"]?.ToString() ?? string.Empty,
-            Name = row["name"]?.ToString() ?? string.Empty,
-            Type = (ConnectionType)Convert.ToInt32(row["type"]),
-            ConnString = string.IsNullOrEmpty(encryptedConnString) ? string.Empty : _encryption.DecryptData(encryptedConnString),
-            TimeoutSeconds = Convert.ToInt32(row["timeout_seconds"]),
-            MaxRows = Convert.ToInt32(row["max_rows"]),
+            ConnectionId = row["ConnectionId"]?.ToString() ?? string.Empty,
+            Name = row["Name"]?.ToString() ?? string.Empty,
+            Type = (ConnectionType)Convert.ToInt32(row["Type"]),
+            ConnString = string.IsNullOrEmpty(encryptedConnString) ? string.Empty : _encryption.Decrypt(encryptedConnString),
+            TimeoutSeconds = Convert.ToInt32(row["TimeoutSeconds"]),
+            MaxRows = Convert.ToInt32(row["MaxRows"]),
             NeedsPassword = needsPassword
         };
     }
@@ -191,30 +193,31 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
     /// Returns a connection row whose connection string has the password removed;
     /// the stored encrypted connection string is kept under a separate key.
     /// </summary>
-    public async Task<Dictionary<string, object>?> GetConnectionSanitized(string connectionId)
+    public async Task<Dictionary<string, object?>> GetFlatByIdAsync(string connectionId)
     {
         var param = new Dictionary<string, object?> { ["@ConnectionId"] = connectionId };
-        List<Dictionary<string, object>> rows = await _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.SelectConnectionDetails, param);
+        List<Dictionary<string, object>> rows = await _sqlite.QueryAsync(SqlQueries.SelectConnectionDetails, param);
 
-        if (rows.Count == 0) return null;
+        if (rows.Count == 0) return null!;
 
         Dictionary<string, object> row = rows[0];
-        string encryptedConnString = row["conn_string"]?.ToString() ?? string.Empty;
+        string encryptedConnString = row["ConnString"]?.ToString() ?? string.Empty;
+        row["ConnectionFields"] = DecryptFields(row["ConnectionFields"]?.ToString());
 
-        string decryptedConnString = _encryption.DecryptData(encryptedConnString);
+        string decryptedConnString = _encryption.Decrypt(encryptedConnString);
         string connStrWithoutPassword = RemovePasswordFromConnectionString(decryptedConnString);
 
-        return new Dictionary<string, object>(row)
+        return new Dictionary<string, object?>(row)
         {
-            ["conn_string"] = connStrWithoutPassword,
-            ["conn_string_encrypted"] = encryptedConnString
+            ["ConnString"] = connStrWithoutPassword,
+            ["ConnStringEncrypted"] = encryptedConnString
         };
     }
 
     public async Task<bool> ConnectionExists(string folderId, string connectionId)
     {
         var param = new Dictionary<string, object?> { ["@FolderId"] = folderId, ["@ConnectionId"] = connectionId };
-        List<Dictionary<string, object>> result = await _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.CheckConnectionExists, param);
+        List<Dictionary<string, object>> result = await _sqlite.QueryAsync(SqlQueries.CheckConnectionExists, param);
 
         if (result.Count == 0) return false;
 
@@ -227,18 +230,18 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
 
     public async Task EncryptAndUpdateConnectionStrings()
     {
-        List<Dictionary<string, object>> connections = await _sqlite.ExecuteDictionaryQueryAsync(SqlQueries.SelectConnectionsForMigration, null);
+        List<Dictionary<string, object>> connections = await _sqlite.QueryAsync(SqlQueries.SelectConnectionsForMigration, null);
 
         foreach (Dictionary<string, object> connection in connections)
         {
-            string connString = connection["conn_string"]?.ToString() ?? "";
-            string connId = connection["connection_id"]?.ToString() ?? "";
-            string? connectionFields = connection["connection_fields"]?.ToString();
-            int connectionType = Convert.ToInt32(connection["type"]);
+            string connString = connection["ConnString"]?.ToString() ?? "";
+            string connId = connection["ConnectionId"]?.ToString() ?? "";
+            string? connectionFields = connection["ConnectionFields"]?.ToString();
+            int connectionType = Convert.ToInt32(connection["Type"]);
 
-            if (!string.IsNullOrEmpty(connString) && !_encryption.IsDataEncrypted(connString))
+            if (!string.IsNullOrEmpty(connString) && !_encryption.IsEncrypted(connString))
             {
-                string encryptedValue = _encryption.EncryptData(connString);
+                string encryptedValue = _encryption.Encrypt(connString);
 
                 var param = new Dictionary<string, object?>
                 {
@@ -246,14 +249,14 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
                     ["@ConnString"] = encryptedValue
                 };
 
-                await _sqlite.ExecuteNonQueryAsync(SqlQueries.UpdateConnectionEncryption, param);
+                await _sqlite.ExecuteAsync(SqlQueries.UpdateConnectionEncryption, param);
                 connString = encryptedValue;
             }
-            else if (!string.IsNullOrEmpty(connString) && !_encryption.IsEncryptedWithCurrentKey(connString))
+            else if (!string.IsNullOrEmpty(connString) && !_encryption.IsPasswordEncrypted(connString))
             {
                 try
                 {
-                    string reEncryptedValue = _encryption.EncryptData(_encryption.DecryptData(connString));
+                    string reEncryptedValue = _encryption.Encrypt(_encryption.Decrypt(connString));
 
                     var param = new Dictionary<string, object?>
                     {
@@ -261,7 +264,7 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
                         ["@ConnString"] = reEncryptedValue
                     };
 
-                    await _sqlite.ExecuteNonQueryAsync(SqlQueries.UpdateConnectionEncryption, param);
+                    await _sqlite.ExecuteAsync(SqlQueries.UpdateConnectionEncryption, param);
                     connString = reEncryptedValue;
                 }
                 catch
@@ -276,7 +279,7 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             string decryptedConnString;
             try
             {
-                decryptedConnString = _encryption.DecryptData(connString);
+                decryptedConnString = _encryption.Decrypt(connString);
             }
             catch
             {
@@ -290,35 +293,57 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
             var fieldsParam = new Dictionary<string, object?>
             {
                 ["@ConnectionId"] = connId,
-                ["@ConnectionFields"] = System.Text.Json.JsonSerializer.Serialize(parsed)
+                ["@ConnectionFields"] = EncryptFields(System.Text.Json.JsonSerializer.Serialize(parsed))
             };
 
-            await _sqlite.ExecuteNonQueryAsync(SqlQueries.UpdateConnectionFields, fieldsParam);
+            await _sqlite.ExecuteAsync(SqlQueries.UpdateConnectionFields, fieldsParam);
         }
+    }
+
+    public Task EnsureSetupTablesAsync() => _sqlite.EnsureDatabaseAsync();
+
+    /// <summary>Start-up step: the setup tables exist before connections are read.</summary>
+    public Task EnsureApplicantLookupsAsync() => EnsureSetupTablesAsync();
+
+    public async Task<ConnectionRecord?> GetByNameAsync(string name)
+    {
+        var rows = await _sqlite.QueryAsync(SqlQueries.SelectConnectionByName, new Dictionary<string, object?> { ["@Name"] = name });
+        return rows.Count == 0 ? null : await GetByIdAsync(rows[0]["ConnectionId"]!.ToString()!);
+    }
+
+    public async Task<bool> HasAccessAsync(string connectionId, string userId)
+    {
+        var param = new Dictionary<string, object?> { ["@ConnectionId"] = connectionId, ["@UserId"] = userId };
+        return Convert.ToInt32(await _sqlite.ExecuteScalarAsync(Setup.SqlScripts.CheckConnectionAccess, param)) > 0;
     }
 
     // -------------------------------------------------------------------------
     // Private helpers
     // -------------------------------------------------------------------------
 
+    // The field set may hold a password, so it is stored encrypted like the connection string.
+    private string? EncryptFields(string? fields) => string.IsNullOrEmpty(fields) ? fields : _encryption.Encrypt(fields);
+
+    private string? DecryptFields(string? fields) => string.IsNullOrEmpty(fields) ? fields : _encryption.Decrypt(fields);
+
     private ConnectionRecord MapRowToConnectionRecord(Dictionary<string, object> row)
     {
-        string encryptedConnString = row["conn_string"]?.ToString() ?? string.Empty;
+        string encryptedConnString = row["ConnString"]?.ToString() ?? string.Empty;
 
         return new ConnectionRecord
         {
-            ConnectionId = row["connection_id"]?.ToString() ?? string.Empty,
-            Name = row["name"]?.ToString() ?? string.Empty,
-            Type = (ConnectionType)Convert.ToInt32(row["type"]),
-            ConnString = _encryption.DecryptData(encryptedConnString),
-            Description = row["description"]?.ToString(),
-            Environment = row["environment"]?.ToString() ?? "Dev",
-            TimeoutSeconds = Convert.ToInt32(row["timeout_seconds"]),
-            MaxRows = Convert.ToInt32(row["max_rows"]),
-            IsActive = Convert.ToInt32(row["is_active"]) == 1,
-            CreatedBy = row["created_by"]?.ToString(),
-            CreatedAt = row["created_at"]?.ToString() ?? string.Empty,
-            UpdatedAt = row["updated_at"]?.ToString() ?? string.Empty
+            ConnectionId = row["ConnectionId"]?.ToString() ?? string.Empty,
+            Name = row["Name"]?.ToString() ?? string.Empty,
+            Type = (ConnectionType)Convert.ToInt32(row["Type"]),
+            ConnString = _encryption.Decrypt(encryptedConnString),
+            Description = row["Description"]?.ToString(),
+            Environment = row["Environment"]?.ToString() ?? "Dev",
+            TimeoutSeconds = Convert.ToInt32(row["TimeoutSeconds"]),
+            MaxRows = Convert.ToInt32(row["MaxRows"]),
+            IsActive = Convert.ToInt32(row["IsActive"]) == 1,
+            CreatedBy = row["CreatedBy"]?.ToString(),
+            CreatedAt = row["CreatedAt"]?.ToString() ?? string.Empty,
+            UpdatedAt = row["UpdatedAt"]?.ToString() ?? string.Empty
         };
     }
 
@@ -390,8 +415,8 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
                     Match userMatch = Regex.Match(connString, @"User ID=([^;]+)");
 
                     if (serverMatch.Success) result["host"] = serverMatch.Groups[1].Value;
-                    if (dbMatch.Success) result["port"] = dbMatch.Groups[1].Value;
-                    if (userMatch.Success) result["serviceName"] = userMatch.Groups[1].Value;
+                    if (dbMatch.Success) result["database"] = dbMatch.Groups[1].Value;
+                    if (userMatch.Success) result["username"] = userMatch.Groups[1].Value;
                 }
 
                 if (result.ContainsKey("host"))

@@ -23,11 +23,11 @@ internal static class DbAccessProbe {
                 await File.WriteAllTextAsync(probe, a.cj.ajw());
                 File.Delete(probe);
             }
-            status.DirectoryWritable = true;
+            status.PathAccessible = true;
         } catch (Exception ex) {
             // Only the first failure is kept as the error, so later stages never overwrite the
             // root cause.
-            if (status.Error == null) status.Error = a.cj.ajx() + ex.Message;
+            if (status.LastError == null) status.LastError = a.cj.ajx() + ex.Message;
             return status;
         }
         string connString;
@@ -46,7 +46,7 @@ internal static class DbAccessProbe {
             await command.ExecuteScalarAsync();
             status.CanRead = true;
         } catch (Exception ex) {
-            if (status.Error == null) status.Error = a.cj.ajz() + ex.Message;
+            if (status.LastError == null) status.LastError = a.cj.ajz() + ex.Message;
         }
         try {
             // A separate connection keeps a write failure from being masked by state left over
@@ -58,15 +58,15 @@ internal static class DbAccessProbe {
             await command.ExecuteNonQueryAsync();
             status.CanWrite = true;
         } catch (Exception ex) {
-            if (status.Error == null) status.Error = a.cj.akb() + ex.Message;
+            if (status.LastError == null) status.LastError = a.cj.akb() + ex.Message;
         }
         return status;
     }
 }
 
 public sealed class DbAccessStatus{
-    public bool DirectoryWritable { get; set; }
+    public bool PathAccessible { get; set; }
     public bool CanRead { get; set; }
     public bool CanWrite { get; set; }
-    public string? Error { get; set; }
+    public string? LastError { get; set; }
 }

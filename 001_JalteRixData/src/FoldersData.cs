@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using JalteRix.Data.Setup;
 
 namespace JalteRix.Data;
 
@@ -14,66 +15,71 @@ public class FoldersData : IFoldersData
         this.sqliteData = sqliteData;
     }
 
-    public async Task<string> AddFolder(string libraryId, string parentFolderId, int order)
+    public async Task<string> CreateAsync(string libraryId, string? parentFolderId, int order)
     {
         string folderId = Guid.NewGuid().ToString();
         Dictionary<string, object?> parameters = new()
         {
-            ["folderId"] = folderId,
-            ["libraryId"] = libraryId,
-            ["parentFolderId"] = parentFolderId,
-            ["sortOrder"] = order,
+            ["FolderId"] = folderId,
+            ["Name"] = libraryId,
+            ["ParentFolderId"] = parentFolderId,
+            ["SortOrder"] = order,
         };
         // The id is generated here rather than by SQLite, so the caller gets it back without a
         // second query.
-        await sqliteData.ExecuteAsync("INSERT INTO Folders (folderId, libraryId, parentFolderId, sortOrder) VALUES (@folderId, @libraryId, @parentFolderId, @sortOrder)", parameters);
+        await sqliteData.ExecuteAsync(SqlScripts.InsertFolder, parameters);
         return folderId;
     }
 
-    public async Task UpdateFolder(string folderId, string libraryId, string parentFolderId, int order)
+    public async Task UpdateAsync(string folderId, string libraryId, string? parentFolderId, int order)
     {
         Dictionary<string, object?> parameters = new()
         {
-            ["folderId"] = folderId,
-            ["libraryId"] = libraryId,
-            ["parentFolderId"] = parentFolderId,
-            ["sortOrder"] = order,
+            ["FolderId"] = folderId,
+            ["Name"] = libraryId,
+            ["ParentFolderId"] = parentFolderId,
+            ["SortOrder"] = order,
         };
         // An unknown folderId matches no row and passes without an error.
-        await sqliteData.ExecuteAsync("UPDATE Folders SET libraryId = @libraryId, parentFolderId = @parentFolderId, sortOrder = @sortOrder WHERE folderId = @folderId", parameters);
+        await sqliteData.ExecuteAsync(SqlScripts.UpdateFolder, parameters);
     }
 
-    public async Task DeleteFolder(string folderId)
+    public async Task DeleteAsync(string folderId)
     {
         Dictionary<string, object?> parameters = new()
         {
-            ["folderId"] = folderId,
+            ["FolderId"] = folderId,
         };
-        // Notes go first so none are left pointing at a folder that no longer exists.
-        await sqliteData.ExecuteAsync("DELETE FROM Notes WHERE folderId = @folderId", parameters);
-        // This dictionary carries an extra null entry that the statement below never references.
+        // Connections go to the root first so none are left pointing at a folder that no longer exists.
+        await sqliteData.ExecuteAsync(SqlScripts.ClearConnectionFolderAssignments, parameters);
         Dictionary<string, object?> detachParameters = new()
         {
-            ["folderId"] = folderId,
-            ["newParentFolderId"] = null,
+            ["FolderId"] = folderId,
+            ["NewParentFolderId"] = null,
         };
         // Child folders are lifted to the top level rather than deleted with their parent; their
-        // own notes stay.
-        await sqliteData.ExecuteAsync("UPDATE Folders SET parentFolderId = NULL WHERE parentFolderId = @folderId", detachParameters);
+        // own connections stay.
+        await sqliteData.ExecuteAsync(SqlScripts.MoveFolderParent, detachParameters);
         Dictionary<string, object?> deleteParameters = new()
         {
-            ["folderId"] = folderId,
+            ["FolderId"] = folderId,
         };
         // These three statements are separate calls, so a failure partway leaves the earlier steps
         // applied.
-        await sqliteData.ExecuteAsync("DELETE FROM Folders WHERE folderId = @folderId", deleteParameters);
+        await sqliteData.ExecuteAsync(SqlScripts.DeleteFolder, deleteParameters);
     }
 
-    public Task<List<Dictionary<string, object?>>> GetAllFolders()
+    public Task<List<Dictionary<string, object?>>> GetAllAsync()
     {
-        // Rows with equal sortOrder come back in no guaranteed order.
-        return sqliteData.QueryAsync("SELECT folderId, libraryId, parentFolderId, sortOrder FROM Folders ORDER BY sortOrder", null);
+        // Rows with equal sortOrder come back ordered by name.
+        return sqliteData.QueryAsync(SqlScripts.GetAllFolders, null);
     }
+
+    /// <summary>
+    /// Moves the connection into the folder; a null folderId moves it to the top level.
+    /// </summary>
+    public Task MoveAsync(string sourceFolderId, string? folderId) =>
+        sqliteData.ExecuteAsync(SqlScripts.UpdateConnectionFolder, new Dictionary<string, object?> { ["ConnectionId"] = sourceFolderId, ["FolderId"] = folderId });
 
     /// <summary>
     /// The order is passed as a string here, unlike the int taken by AddFolder and UpdateFolder.

@@ -14,12 +14,12 @@ public interface IAuditData
     /// Filters that are null are ignored; offset and limit page the results.
     /// </summary>
     Task<List<Dictionary<string, object?>>> GetLogsAsync(
-        string? userId, string? connectionId, string? queryType, string? status,
-        string? fromDate, int offset, int limit, string? search = null);
+        string? userEmail, string? connectionId, string? status,
+        string? fromUtc, string? toUtc, int limit, int offset, string? search = null);
     /// <summary>
     /// Takes the same filters as GetLogsAsync without paging, for computing page counts.
     /// </summary>
     Task<int> GetLogsCountAsync(
-        string? userId, string? connectionId, string? queryType, string? status,
-        string? fromDate, string? search = null);
+        string? userEmail, string? connectionId, string? status,
+        string? fromUtc, string? toUtc, string? search = null);
 }

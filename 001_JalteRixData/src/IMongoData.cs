@@ -5,14 +5,14 @@ namespace JalteRix.Data;
 public interface IMongoData
 {
     bool IsMongoConnString(string connString);
-    Task<List<string>> GetCollectionsAsync(string connString, string database);
+    Task<List<string>> GetCollectionsAsync(string database, string connString);
     Task<List<string>> GetDatabasesAsync(string connString);
     /// <summary>
     /// maxRows caps the documents returned; each result is one string per document.
     /// </summary>
-    Task<List<string>> ExecuteAsync(string connString, string dbName, string collection, string mqlBody, int maxRows, CancellationToken ct = default);
+    Task<List<string>> ExecuteAsync(string dbName, string collection, string mqlBody, string connString, int maxRows, CancellationToken ct = default);
     /// <summary>
-    /// nodeType selects which structure is described.
+    /// whereJson selects the documents whose fields are laid out as a table.
     /// </summary>
-    Task<DataTable> GetStructureAsync(string connString, string database, string collection, string nodeType, CancellationToken ct = default);
+    Task<DataTable> GetStructureAsync(string database, string collection, string? whereJson, string connString, CancellationToken ct = default);
 }

@@ -5,5 +5,5 @@ namespace JalteRix.Data;
 public interface IMsSqlData
 {
     bool IsMsSqlConnString(string connString);
-    Task<DataTable> ExecuteAsync(string connString, string sql);
+    Task<DataTable> ExecuteQueryAsync(string sql, string connString);
 }

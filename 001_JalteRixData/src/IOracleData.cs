@@ -5,5 +5,5 @@ namespace JalteRix.Data;
 public interface IOracleData
 {
     bool IsOracleConnString(string connString);
-    Task<DataTable> ExecuteAsync(string connString, string sql, CancellationToken ct = default);
+    Task<DataTable> ExecuteQueryAsync(string sql, string connString, CancellationToken ct = default);
 }

@@ -8,6 +8,6 @@ public interface IRedisData
     /// <summary>
     /// pattern uses Redis glob syntax; limit caps keys returned, default 500.
     /// </summary>
-    Task<List<RedisKeyInfo>> ScanKeysAsync(string connString, string pattern = "*", int limit = 500);
+    Task<List<RedisKeyInfo>> GetKeysAsync(string connString, string pattern = "*", int limit = 500);
     Task<RedisValueResult> GetValueAsync(string connString, string key);
 }

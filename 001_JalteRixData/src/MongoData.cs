@@ -25,7 +25,7 @@ public class MongoData : IMongoData
     #region zlo
 
 
-    public async Task<DataTable> __nabfbd10daf8965c8860b3582(string database, string collection, string? whereJson, string connString, CancellationToken ct = default)
+    public async Task<DataTable> GetStructureAsync(string database, string collection, string? whereJson, string connString, CancellationToken ct = default)
     {
         // The client is cached per connection string and is never removed, even when the ping
         // fails.
@@ -86,7 +86,7 @@ public class MongoData : IMongoData
         await db.RunCommandAsync<BsonDocument>(new BsonDocument(a.cj.aoz(), 1));
     }
 
-    public bool __n52971bcba71a75792dbd36ac(string? whereJson)
+    public static bool __n52971bcba71a75792dbd36ac(string? whereJson)
     {
         // An empty filter, or one equal to the configured empty value, is always accepted.
         // Otherwise it is rejected if it matches either configured pattern.
@@ -96,6 +96,10 @@ public class MongoData : IMongoData
         return true;
     }
 
+
+    public bool IsMongoConnString(string connString) =>
+        connString.StartsWith("mongodb://", StringComparison.OrdinalIgnoreCase)
+        || connString.StartsWith("mongodb+srv://", StringComparison.OrdinalIgnoreCase);
 
     static object ToCellValue(BsonValue? v)
     {
@@ -151,7 +155,7 @@ public class MongoData : IMongoData
         return table;
     }
 
-    public async Task<List<string>> __nabfbd10daf8965c8860b3582(string connString)
+    public async Task<List<string>> GetDatabasesAsync(string connString)
     {
         var client = clients.GetOrAdd(connString, s => CreateClient(s, 3));
         var oncePing = pingTasks.GetOrAdd(connString, _ => new Lazy<Task>(() => PingAsync(client), LazyThreadSafetyMode.ExecutionAndPublication));
@@ -161,7 +165,7 @@ public class MongoData : IMongoData
         var cursor = await client.ListDatabaseNamesAsync();
         return await cursor.ToListAsync();
     }
-    public async Task<List<string>> __nabfbd10daf8965c8860b3582(string database, string connString)
+    public async Task<List<string>> GetCollectionsAsync(string database, string connString)
     {
         var client = clients.GetOrAdd(connString, s => CreateClient(s, 3));
         var oncePing = pingTasks.GetOrAdd(connString, _ => new Lazy<Task>(() => PingAsync(client), LazyThreadSafetyMode.ExecutionAndPublication));
@@ -174,7 +178,7 @@ public class MongoData : IMongoData
     }
 
 
-    public async Task<List<string>> __nabfbd10daf8965c8860b3582(
+    public async Task<List<string>> ExecuteAsync(
         string databaseName, string collectionName, string whereJson, string connString, int limitRows, CancellationToken ct = default)
     {
         var client = clients.GetOrAdd(connString, s => CreateClient(s, 3));

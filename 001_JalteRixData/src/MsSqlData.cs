@@ -81,6 +81,10 @@ public class MsSqlData : IMsSqlData
         return connectionString;
     }
 
+    public bool IsMsSqlConnString(string connString) =>
+        Regex.IsMatch(connString, @"(^|;)\s*(Server|Data Source)\s*=", RegexOptions.IgnoreCase)
+        && Regex.IsMatch(connString, @"(^|;)\s*(Initial Catalog|Database|Integrated Security|TrustServerCertificate|Encrypt)\s*=", RegexOptions.IgnoreCase);
+
     public bool IsSafeQuery(string sql)
     {
         string query = sql.Trim();

@@ -30,7 +30,7 @@ namespace JalteRix.Data
             _maxRows = configuration.GetValue<int>("MySql:QueryTimeoutSeconds", 1000);
         }
 
-        public async Task<DataTable> GetDataTableAsync(string query,
+        public async Task<DataTable> ExecuteQueryAsync(string query,
             string connection, CancellationToken cancellationToken = default)
         {
             var effectiveQuery = query;
@@ -128,7 +128,7 @@ namespace JalteRix.Data
             return dataTable;
         }
 
-        public bool IsConnectionStringMySqlFormat(string connectionString)
+        public bool IsMySqlConnString(string connectionString)
         {
             var normalized = connectionString.Trim();
 

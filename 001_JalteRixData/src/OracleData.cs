@@ -16,7 +16,7 @@ namespace JalteRix.Data
             _queryTimeoutMs = configuration.GetValue(OracleStatics.QueryTimeoutConfigKey, 1000);
         }
 
-        public async Task<DataTable> GetToDataTableAsync(string connectionString, string sqlQuery, CancellationToken cancellationToken = default)
+        public async Task<DataTable> ExecuteQueryAsync(string sqlQuery, string connectionString, CancellationToken cancellationToken = default)
         {
             // 레이지 래퍼를 사용하여 ConcurrentDictionary GetOrAdd 시 Race Condition 방지 및 중복 호출 제거
             var lazyTask = _warmedUpPools.GetOrAdd(connectionString, cs => new Lazy<Task>(() => WarmUpConnectionPoolAsync(cs), LazyThreadSafetyMode.ExecutionAndPublication));
@@ -116,6 +116,9 @@ namespace JalteRix.Data
 
             return dt;
         }
+
+        public bool IsOracleConnString(string connString) =>
+            Regex.IsMatch(connString, @"(^|;)\s*Data Source\s*=\s*(\(DESCRIPTION|[^;]*/)", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// SELECT 쿼리이며 DROP, ALTER, DELETE, INSERT, UPDATE, TRUNCATE 를 포함하지 않는지 여부

@@ -23,7 +23,7 @@ namespace JalteRix.Data
             _queryTimeout = configuration.GetValue<int?>(k.QrTimeout) ?? 1000;
         }
 
-        public async Task<DataTable> QueryRows_Sync(string sql, string connectionString, CancellationToken ct = default)
+        public async Task<DataTable> ExecuteQueryAsync(string sql, string connectionString, CancellationToken ct = default)
         {
             var dsn = _normalizeCache.GetOrAdd(connectionString, Normalize);
 
@@ -70,6 +70,9 @@ namespace JalteRix.Data
 
             return dsn;
         }
+
+        public bool IsPostGreSqlConnString(string connString) =>
+            Regex.IsMatch(connString, @"(^|;)\s*Host\s*=", RegexOptions.IgnoreCase);
 
         public bool IsSafeSql(string sql)
         {

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using DbUtil.Entities;
-using JalteRix.Interfaces;
 using StackExchange.Redis;
 
 namespace JalteRix.Data;
@@ -24,7 +23,7 @@ public class RedisData : IRedisData
         });
     }
 
-    public async Task<bool> TestConnectionAsync(string connectionString)
+    public async Task<bool> PingAsync(string connectionString)
     {
         var redis = GetConnection(connectionString);
         var db = redis.GetDatabase();

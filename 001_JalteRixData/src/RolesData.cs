@@ -1,9 +1,9 @@
-using DbUtil.Entities;
+using JalteRix.Data.Setup;
 
 namespace JalteRix.Data
 {
     /// <summary>
-    /// Role data access; every method sends named parameters to a SQL text from SQLiteDBString
+    /// Role data access; every method sends named parameters to a SQL text from SQLiteDBString or SqlScripts
     /// through the shared ISqliteData helper.
     /// </summary>
     public class RolesData : IRolesData
@@ -13,29 +13,19 @@ namespace JalteRix.Data
         {
             _dbUtil = dbUtil;
         }
-        public async Task<string> InsertAsync(string roleName, string description)
+        public async Task<string> CreateAsync(string roleName, string? description)
         {
             // The id is made here rather than by the database so it can be returned to the caller;
             // it is the Guid's default "D" string form.
             string sRoleId = Convert.ToString(Guid.NewGuid());
             var param = new Dictionary<string, object>() {
-                {"@RoleId",sRoleId},{"@RoleName",roleName},{"@Description",description}
+                {"@RoleId",sRoleId},{"@Name",roleName},{"@Description",description}
             };
             await _dbUtil.ExecuteAsync(SQLiteDBString.InsertRoles, param);
             return sRoleId;
         }
 
-		/// <summary>
-		/// Only the role id is passed, so the UpdateRoles text can set nothing from the caller.
-		/// </summary>
-		public async Task UpdateAsync(string roleId)
-		{
-			var param = new Dictionary<string, object>() {
-				{"@RoleId",roleId}
-			};
-			await _dbUtil.ExecuteAsync(SQLiteDBString.UpdateRoles, param);
-		}
-		public async Task<List<Dictionary<string, object>>> SelectAsync()
+		public async Task<List<Dictionary<string, object?>>> GetAllAsync()
 		{
 			// No parameters are needed for the full list, so null is passed.
 			return await _dbUtil.QueryAsync(SQLiteDBString.SelectRolesAll, null);
@@ -49,62 +39,45 @@ namespace JalteRix.Data
         /// <summary>
         /// Removes one account's link to a role, not the role itself.
         /// </summary>
-        public async Task Delete(string sRoleId, string accountId)
+        public async Task RemoveUserRoleAsync(string accountId, string sRoleId)
         {
             var param = new Dictionary<string, object>() {
-                { "@RoleId",sRoleId},{"@AccountId",accountId}
+                { "@RoleId",sRoleId},{"@UserId",accountId}
             };
             await _dbUtil.ExecuteAsync(SQLiteDBString.DeleteUserRoles, param);
         }
 
-		public async Task<List<Dictionary<string, object>>> SelectByAccountAsync(string accountId)
+		public async Task<List<Dictionary<string, object?>>> GetUserRolesAsync(string accountId)
         {
             Dictionary<string, object> oDictionary = new Dictionary<string, object>() {
-            {"@AccountId",accountId}};
+            {"@UserId",accountId}};
             return await _dbUtil.QueryAsync(SQLiteDBString.SelectRolesByAccount, oDictionary);
         }
 
-		/// <summary>
-		/// Replaces the whole permission set: all rows for the role are deleted first, then each id
-		/// is inserted one by one. An empty list leaves the role with no permissions. The steps are
-		/// separate awaited calls here, so a failed insert leaves the role with only the
-		/// permissions inserted before it.
-		/// </summary>
-		public async Task AddPermissionToRoleAsync(string roleId, List<string> permissionIds)
+		public async Task AssignUserRoleAsync(string accountId, string roleId)
 		{
 			var param = new Dictionary<string, object>() {
-				{"@RoleId",roleId},
-			};
-			//delete previous permissions
-			await _dbUtil.ExecuteAsync(SQLiteDBString.DeleteRolePermissions, param);
-			//insert new one
-			foreach (var item in permissionIds)
-			{
-				await AddPermissionToRoleAsync(roleId, item);
-			}
-		}
-		public async Task AddPermissionToRoleAsync(string roleId, string permissionId)
-		{
-			var param = new Dictionary<string, object>() {
-				{"@RoleId",roleId},{"@PermissionId",permissionId}
-			};
-			await _dbUtil.ExecuteAsync(SQLiteDBString.InsertRolePermission, param);
-		}
-
-		public async Task AddAccount2RoleAsync(string accountId, string roleId)
-		{
-			var param = new Dictionary<string, object>() {
-				{"@AccountId",accountId},{"@RoleId",roleId}
+				{"@UserId",accountId},{"@RoleId",roleId}
 			};
 			await _dbUtil.ExecuteAsync(SQLiteDBString.InsertAccountRole, param);
 		}
 
-		public async Task RemovePermissionFromRoleAsync(string roleId, string permissionId)
+		public Task DeleteAsync(string roleId) =>
+			_dbUtil.ExecuteAsync(SqlScripts.DeleteRole, new() { {"@RoleId",roleId} });
+
+		public Task AssignConnectionRoleAsync(string connectionId, string roleId) =>
+			_dbUtil.ExecuteAsync(SqlScripts.AssignConnectionRole, new() { {"@ConnectionId",connectionId},{"@RoleId",roleId} });
+
+		public Task RemoveConnectionRoleAsync(string connectionId, string roleId) =>
+			_dbUtil.ExecuteAsync(SqlScripts.RemoveConnectionRole, new() { {"@ConnectionId",connectionId},{"@RoleId",roleId} });
+
+		public Task<List<Dictionary<string, object?>>> GetConnectionRolesAsync(string connectionId) =>
+			_dbUtil.QueryAsync(SqlScripts.GetConnectionRoles, new() { {"@ConnectionId",connectionId} });
+
+		public async Task AssignBulkUserRolesAsync(string roleId, List<string> userIds)
 		{
-			var param = new Dictionary<string, object>() {
-				{"@RoleId",roleId},{"@PermissionId",permissionId}
-			};
-			await _dbUtil.ExecuteAsync(SQLiteDBString.DeleteRolePermission, param);
+			foreach (string userId in userIds)
+				await AssignUserRoleAsync(userId, roleId);
 		}
 	}
 }

@@ -12,7 +12,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Inserts a new user record and returns its assigned identifier.
     /// </summary>
-    public async Task<string> CreateUserAsync(string email, string passwordHash, string? displayName, bool isAdmin, bool mustChangePassword)
+    public async Task<string> CreateAsync(string email, string passwordHash, string? displayName, bool isAdmin, bool mustChangePassword)
     {
         // The id is generated here rather than by the database, so it can be returned without
         // reading the row back. ToString gives the 36-character hyphenated form.
@@ -39,7 +39,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Gets a user record by email or returns null if not found.
     /// </summary>
-    public async Task<UserRecord?> GetUserByEmailAsync(string email)
+    public async Task<UserRecord?> GetByEmailAsync(string email)
     {
         Dictionary<string, object?> parameters = new()
         {
@@ -58,7 +58,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Gets a user record by unique identifier or returns null if not found.
     /// </summary>
-    public async Task<UserRecord?> GetUserByIdAsync(string userId)
+    public async Task<UserRecord?> GetByIdAsync(string userId)
     {
         Dictionary<string, object?> parameters = new()
         {
@@ -76,13 +76,13 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Gets all user rows.
     /// </summary>
-    public Task<List<Dictionary<string, object>>> GetAllUsersAsync() =>
+    public Task<List<Dictionary<string, object>>> GetAllAsync() =>
         data.QueryAsync(a.cj.aly(), null);
 
     /// <summary>
     /// Updates the display name and the admin and active flags for the specified user.
     /// </summary>
-    public async Task UpdateUserAsync(string userId, string? displayName, bool isAdmin, bool isActive)
+    public async Task UpdateAsync(string userId, string? displayName, bool isAdmin, bool isActive)
     {
         Dictionary<string, object?> parameters = new()
         {
@@ -112,7 +112,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Stores a new password hash for the specified user.
     /// </summary>
-    public async Task ResetPasswordAsync(string userId, string passwordHash)
+    public async Task AdminResetPasswordAsync(string userId, string passwordHash)
     {
         Dictionary<string, object?> parameters = new()
         {
@@ -126,7 +126,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Records a login for the specified user.
     /// </summary>
-    public async Task UpdateLastLoginAsync(string userId)
+    public async Task TouchLastLoginAsync(string userId)
     {
         Dictionary<string, object?> parameters = new()
         {
@@ -139,7 +139,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Returns the total number of user accounts in the system.
     /// </summary>
-    public async Task<int> CountUsersAsync()
+    public async Task<int> CountAsync()
     {
         List<Dictionary<string, object>> rows = await data.QueryAsync(a.cj.aqd(), null);
 
@@ -157,7 +157,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     /// <summary>
     /// Deletes the specified user.
     /// </summary>
-    public async Task DeleteUserAsync(string userId)
+    public async Task DeleteAsync(string userId)
     {
         // These two statements run one after the other as separate calls. If the first one throws,
         // the second never runs.
