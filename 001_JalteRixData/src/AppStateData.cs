@@ -101,10 +101,9 @@ public class AppStateData : IAppStateData
             // Rows without an id or a token cannot be upserted and are passed over.
             if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(token)) continue;
             
-            // Only values that read as cipher text and not as plaintext get decrypted and
+            // Only values that read as cipher text get decrypted and
             // re-encrypted. Everything else stays as stored.
-            if (!_encryptionService.IsEncrypted(token) 
-                || !_encryptionService.IsEncrypted(token))
+            if (!_encryptionService.IsEncrypted(token))
             {
                 continue;
             }
