@@ -136,6 +136,9 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
         return _sqlite.QueryAsync(SqlQueries.SelectAllConnections, null);
     }
 
+    public Task<List<Dictionary<string, object?>>> GetAllForUserAsync(string userId) =>
+        _sqlite.QueryAsync(Setup.SqlScripts.GetConnectionsForUserByRoles, new() { ["UserId"] = userId });
+
     public async Task<List<Dictionary<string, object?>>> GetAllFlatAsync()
     {
         List<Dictionary<string, object?>> connections = await _sqlite.QueryAsync(SqlQueries.SelectConnections, null);

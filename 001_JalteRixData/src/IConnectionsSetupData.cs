@@ -5,6 +5,7 @@ namespace JalteRix.Data;
 public interface IConnectionsSetupData
 {
     Task EnsureSetupTablesAsync();
+    Task EnsureApplicantLookupsAsync();
     Task<SetupMetaData?> GetSetupMetaDataAsync();
     /// <summary>
     /// Returns the new connection id.
@@ -21,6 +22,10 @@ public interface IConnectionsSetupData
     Task<ConnectionRecord?> GetByNameAsync(string name);
     Task<List<Dictionary<string, object?>>> GetAllAsync();
     Task<List<Dictionary<string, object?>>> GetAllFlatAsync();
+    /// <summary>
+    /// The active connections granted to one of the user's roles.
+    /// </summary>
+    Task<List<Dictionary<string, object?>>> GetAllForUserAsync(string userId);
     Task<bool> HasAccessAsync(string connectionId, string userId);
     /// <summary>
     /// Also resets NeedsPassword once the password has been supplied.

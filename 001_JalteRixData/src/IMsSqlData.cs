@@ -6,4 +6,5 @@ public interface IMsSqlData
 {
     bool IsMsSqlConnString(string connString);
     Task<DataTable> ExecuteQueryAsync(string sql, string connString);
+    bool IsSafeQuery(string sql);
 }

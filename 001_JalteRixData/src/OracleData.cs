@@ -123,7 +123,7 @@ namespace JalteRix.Data
         /// <summary>
         /// SELECT 쿼리이며 DROP, ALTER, DELETE, INSERT, UPDATE, TRUNCATE 를 포함하지 않는지 여부
         /// </summary>
-        public bool IsSafeQuery(string query)
+        public static bool IsSafeQuery(string query)
         {
             string cleaned = query.Trim();
             if (!Regex.IsMatch(cleaned, OracleStatics.IsSafeSelectQueryPattern, RegexOptions.IgnoreCase))
@@ -157,7 +157,7 @@ namespace JalteRix.Data
             return true;
         }
 
-        private static string BuildPaginationQuery(string rawQuery)
+        public static string BuildPaginationQuery(string rawQuery)
         {
             if (rawQuery.Contains(OracleStatics.PaginationCheckKeyword, StringComparison.OrdinalIgnoreCase))
                 return rawQuery;

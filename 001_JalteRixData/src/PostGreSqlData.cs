@@ -74,7 +74,7 @@ namespace JalteRix.Data
         public bool IsPostGreSqlConnString(string connString) =>
             Regex.IsMatch(connString, @"(^|;)\s*Host\s*=", RegexOptions.IgnoreCase);
 
-        public bool IsSafeSql(string sql)
+        public static bool IsSafeSql(string sql)
         {
             string trimmed = sql.Trim();
             if (!Regex.IsMatch(trimmed, @"^\s*(SELECT|WITH)\b", RegexOptions.IgnoreCase))

@@ -20,9 +20,3 @@ public enum UserType
     User = 0,
     Admin = 1
 }
-
-public static class UserRoles
-{
-    public const string Admin = "admin";
-    public const string User = "user";
-}

@@ -86,3 +86,9 @@ public class SortedSetMember
     public string Member { get; set; } = string.Empty;
     public double Score { get; set; }
 }
+
+public static class UserRoles
+{
+    public const string Admin = "admin";
+    public const string User = "user";
+}

@@ -7,7 +7,7 @@ public class SqlLiteSetup
     /// <summary>
     /// Steps run in sequence, each awaited before the next starts.
     /// </summary>
-    public static async Task Setup(ISqliteData repo)
+    public static async Task Initialize(ISqliteData repo)
     {
         await repo.ExecuteAsync(AppSql.CreateAppTable);
 

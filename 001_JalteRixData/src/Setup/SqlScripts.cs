@@ -285,7 +285,7 @@ public static class SqlScripts
         ";
 
     /// <summary>
-    /// SavedQueries has only a create script in this class.
+    /// The SavedQueries statements (SqlGetSavedQueries*, SqlInsertSavedQuery …) are at the end of this class.
     /// </summary>
     public const string CreateSavedQueriesTable = @"
             CREATE TABLE IF NOT EXISTS SavedQueries (
@@ -381,5 +381,37 @@ public static class SqlScripts
 
     public const string DeleteAppState = @"
             DELETE FROM sys_app_state WHERE k = @k;
+        ";
+
+    private const string SelectSavedQuery = @"
+            SELECT QueryId, Title, Description, QueryText, ConnectionId, IsTeam, CreatedBy AS UserId,
+                   CreatedByEmail AS UserEmail, CreatedAt, UpdatedAt
+            FROM SavedQueries";
+
+    public const string SqlGetSavedQueriesMy = SelectSavedQuery + " WHERE CreatedBy = @userId ORDER BY UpdatedAt DESC, Title;";
+
+    /// <summary>
+    /// The queries that other users share with the team.
+    /// </summary>
+    public const string SqlGetSavedQueriesTeam = SelectSavedQuery + " WHERE IsTeam = 1 AND CreatedBy <> @userId ORDER BY UpdatedAt DESC, Title;";
+
+    public const string SqlGetSavedQueriesAdmin = SelectSavedQuery + " ORDER BY UpdatedAt DESC, Title;";
+
+    public const string SqlGetSavedQueryById = SelectSavedQuery + " WHERE QueryId = @queryId;";
+
+    public const string SqlInsertSavedQuery = @"
+            INSERT INTO SavedQueries (QueryId, Title, Description, QueryText, ConnectionId, IsTeam, CreatedBy, CreatedByEmail, CreatedAt, UpdatedAt)
+            VALUES (@queryId, @title, @description, @queryText, @connectionId, @isTeam, @userId, @userEmail, datetime('now'), datetime('now'));
+        ";
+
+    public const string SqlUpdateSavedQuery = @"
+            UPDATE SavedQueries
+            SET Title = @title, Description = @description, QueryText = @queryText, ConnectionId = @connectionId,
+                IsTeam = @isTeam, UpdatedAt = datetime('now')
+            WHERE QueryId = @queryId;
+        ";
+
+    public const string SqlDeleteSavedQuery = @"
+            DELETE FROM SavedQueries WHERE QueryId = @queryId;
         ";
 }

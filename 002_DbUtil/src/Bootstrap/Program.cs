@@ -82,8 +82,9 @@ public class Program
       // resolve data services that use it.
       ApplicationSetup.InitSqlLiteDatabase( app );
 
-      await CheckAuthAsync( app );
+      // Seeding runs first, so the configured initial admin exists when it signs in.
       await CheckConnectionsAsync( app );
+      await CheckAuthAsync( app );
 
       if ( InstanceKeys.GetFileCreated() )
       {

@@ -71,12 +71,12 @@ public class ApplicationSetup
         services.AddSingleton<IReadOnlyDictionary<ConnectionType, IQueryParser>>(_ =>
             new Dictionary<ConnectionType, IQueryParser>
             {
-                { ConnectionType.POSTGRESQL, new PostgreSqlQueryParser() },
-                { ConnectionType.ORACLE, new OracleQueryParser() },
-                { ConnectionType.MYSQL, new MySqlQueryParser() },
-                { ConnectionType.MONGODB, new MongoQueryParser() },
-                { ConnectionType.MSSQL, new MsSqlQueryParser(_.GetRequiredService<IMsSqlData>()) },
-                { ConnectionType.MARIADB, new MySqlQueryParser() },
+                { ConnectionType.PostgreSql, new PostgreSqlQueryParser() },
+                { ConnectionType.Oracle, new OracleQueryParser() },
+                { ConnectionType.MySql, new MySqlQueryParser() },
+                { ConnectionType.MongoDb, new MongoQueryParser() },
+                { ConnectionType.MsSql, new MsSqlQueryParser(_.GetRequiredService<IMsSqlData>()) },
+                { ConnectionType.MariaDb, new MySqlQueryParser() },
             });
     }
 
@@ -90,7 +90,7 @@ public class ApplicationSetup
         try
         {
             // Setup tables must exist before SqlLiteSetup.Initialize runs against them.
-            await sqliteData.InitializeDbSetupTablesAsync();
+            await sqliteData.EnsureDatabaseAsync();
             await SqlLiteSetup.Initialize(sqliteData);
         }
         catch (Exception ex)

@@ -190,7 +190,7 @@ public class ConnectionsController : ControllerBase
         if (string.IsNullOrWhiteSpace(request.NewName))
             return BadRequest(new ErrorResponse("New connection name is required."));
 
-        var existing = await _connectionService.GetConnectionEntityAsync(connectionId);
+        var existing = await _connectionService.GetConnectionByIdAsync(connectionId);
         if (existing == null) return NotFound(new ErrorResponse("Connection not found."));
 
         var limitCheck = await CheckConnectionLimitAsync(1);
@@ -225,7 +225,7 @@ public class ConnectionsController : ControllerBase
 
     private string? GetCurrentUserId()
     {
-        return User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        return User.FindFirst("userid")?.Value;
     }
 
     /// <summary>
@@ -234,7 +234,7 @@ public class ConnectionsController : ControllerBase
     /// </summary>
     private bool IsAdmin()
     {
-        return User.FindFirst(ClaimTypes.Role)?.Value == nameof(UserType.Admin);
+        return User.FindFirst("role")?.Value == UserRoles.Admin;
     }
 
     /// <summary>
@@ -382,7 +382,7 @@ public class ConnectionsController : ControllerBase
                 }
                 else
                 {
-                    newId = await _foldersService.CreateFolderAsync(f.Name, resolvedParent, f.SortOrder);
+                    newId = await _foldersService.CreateFolder(f.Name, resolvedParent, f.SortOrder);
                     // Adding the new folder to the local list lets later entries in the same file
                     // with the same name and parent merge into it.
                     existingFolders.Add(new Dictionary<string, object?> { ["FolderId"] = newId, ["Name"] = f.Name, ["ParentFolderId"] = resolvedParent });
@@ -405,7 +405,7 @@ public class ConnectionsController : ControllerBase
                 // Reached only when a pass maps nothing, which means the remaining entries point
                 // at parents that are absent or form a cycle; they are created without a parent
                 // and skip the duplicate check.
-                var newId = await _foldersService.CreateFolderAsync(f.Name, null, f.SortOrder);
+                var newId = await _foldersService.CreateFolder(f.Name, null, f.SortOrder);
                 folderIdMap[f.FolderId] = newId;
             }
             remaining.Clear();

@@ -41,8 +41,8 @@ public class HealthController : ControllerBase
         [FromServices] IAuditData auditDb)
     {
         // Each DB is checked independently so the caller sees which one is broken
-        DbAccessStatus controlStatus = await controlDb.GetAccessStatus();
-        DbAccessStatus auditStatus = await auditDb.GetAccessStatus();
+        DbAccessStatus controlStatus = await controlDb.AppDbIsAvailableAsync();
+        DbAccessStatus auditStatus = await auditDb.LoggingDbIsAvailableAsync();
         // Ready only when all three checks pass on both databases; a single false anywhere makes
         // DatabasesReady false.
         bool healthy =
@@ -59,7 +59,7 @@ public class HealthController : ControllerBase
             {
                 // A count of 0 or 1 is treated as first setup, so a single existing account still
                 // reports true.
-                isFirstSetup = await usersData.GetUserCount() <= 1;
+                isFirstSetup = await usersData.CountAsync() <= 1;
             }
             catch
             {

@@ -32,16 +32,16 @@ namespace DbUtil.Api.Controllers
         [HttpGet("{connectionId}/databases")]
         public async Task<IActionResult> ListDatabases(string connectionId)
         {
-            var record = await _connectionsData.GetById(connectionId);
+            var record = await _connectionsData.GetByIdAsync(connectionId);
             if (record == null)
                 return NotFound(new ErrorResponse(StringTable.GetText142()));
 
-            if (record.Type != ConnectionType.Mongo)
+            if (record.Type != ConnectionType.MongoDb)
                 return BadRequest(new ErrorResponse(StringTable.GetText188()));
 
             try
             {
-                var databases = await _mongoData.ListDatabases(record.ConnString);
+                var databases = await _mongoData.GetDatabasesAsync(record.ConnString);
                 return Ok(databases);
             }
             catch (Exception ex)
@@ -56,15 +56,15 @@ namespace DbUtil.Api.Controllers
             if (string.IsNullOrWhiteSpace(database))
                 return BadRequest(new ErrorResponse(StringTable.GetText192()));
 
-            var record = await _connectionsData.GetById(connectionId);
+            var record = await _connectionsData.GetByIdAsync(connectionId);
             if (record == null)
                 return NotFound(new ErrorResponse(StringTable.GetText142()));
-            if (record.Type != ConnectionType.Mongo)
+            if (record.Type != ConnectionType.MongoDb)
                 return BadRequest(new ErrorResponse(StringTable.GetText188()));
 
             try
             {
-                var collections = await _mongoData.ListCollections(database, record.ConnString);
+                var collections = await _mongoData.GetCollectionsAsync(database, record.ConnString);
                 return Ok(collections);
             }
             catch (Exception ex)
@@ -76,10 +76,10 @@ namespace DbUtil.Api.Controllers
         [HttpPost("{connectionId}/mongo-query")]
         public async Task<IActionResult> ExecuteMongoQuery(string connectionId, [FromBody] MongoQueryRequest request)
         {
-            var record = await _connectionsData.GetById(connectionId);
+            var record = await _connectionsData.GetByIdAsync(connectionId);
             if (record == null)
                 return NotFound(new ErrorResponse(StringTable.GetText142()));
-            if (record.Type != ConnectionType.Mongo)
+            if (record.Type != ConnectionType.MongoDb)
                 return BadRequest(new ErrorResponse(StringTable.GetText188()));
 
             if (string.IsNullOrWhiteSpace(request.Database))
@@ -89,7 +89,7 @@ namespace DbUtil.Api.Controllers
 
             var filter = request.Filter?.Trim() ?? StringTable.GetText174();
 
-            if (_parsers.TryGetValue(ConnectionType.Mongo, out var parser))
+            if (_parsers.TryGetValue(ConnectionType.MongoDb, out var parser))
                 try
                 {
                     parser.Validate(new QueryRequest
@@ -107,7 +107,7 @@ namespace DbUtil.Api.Controllers
             try
             {
                 int limit = request.Limit > 0 ? request.Limit : record.MaxRows;
-                var documents = await _mongoData.ExecuteQuery(
+                var documents = await _mongoData.ExecuteAsync(
                     request.Database, request.Collection, filter, record.ConnString, limit);
 
                 return Ok(new MongoQueryResult { Count = documents.Count, Documents = documents });

@@ -8,7 +8,7 @@ namespace DbUtil.Api.Controllers;
 
 /// <summary>
 /// Endpoints for saved queries. Every action requires an authenticated user, and identity and role
-/// are read from the "userId" and "role" claims.
+/// are read from the "userid" and "role" claims.
 /// </summary>
 [ApiController]
 [Route("v1/api/saved-queries")]
@@ -28,7 +28,7 @@ public class SavedQueriesController : ControllerBase
     {
         // A missing claim becomes an empty string, so the parameter dictionary never holds a null
         // user id.
-        string userId = User.FindFirst("userId")?.Value ?? "";
+        string userId = User.FindFirst("userid")?.Value ?? "";
         List<Dictionary<string, object>> queries = await _sqliteData.__n52971bcba71a75792dbd36ac("SqlGetSavedQueriesMy", new Dictionary<string, object>
         {
             { "userId", userId }
@@ -40,7 +40,7 @@ public class SavedQueriesController : ControllerBase
     [Route("team")]
     public async Task<IActionResult> GetTeamQueries()
     {
-        string userId = User.FindFirst("userId")?.Value ?? "";
+        string userId = User.FindFirst("userid")?.Value ?? "";
         bool isAdmin = User.FindFirst("role")?.Value == "admin";
         // Administrators switch to a different query key instead of passing a flag, so they see
         // every shared query.
@@ -53,7 +53,7 @@ public class SavedQueriesController : ControllerBase
     [Route("{queryId}")]
     public async Task<IActionResult> GetQuery(string queryId)
     {
-        string userId = User.FindFirst("userId")?.Value ?? "";
+        string userId = User.FindFirst("userid")?.Value ?? "";
         bool isAdmin = User.FindFirst("role")?.Value == "admin";
         List<Dictionary<string, object>> queries = await _sqliteData.__n52971bcba71a75792dbd36ac("SqlGetSavedQueryById", new Dictionary<string, object>
         {
@@ -71,7 +71,7 @@ public class SavedQueriesController : ControllerBase
     [HttpPost]
     public async Task<IActionResult> CreateQuery([FromBody] SaveQueryRequest request)
     {
-        string userId = User.FindFirst("userId")?.Value ?? "";
+        string userId = User.FindFirst("userid")?.Value ?? "";
         string userEmail = User.FindFirst("email")?.Value ?? "";
         // The id is generated here, not by the database, so it can be returned to the caller
         // without a second read.
@@ -99,7 +99,7 @@ public class SavedQueriesController : ControllerBase
     [Route("{queryId}")]
     public async Task<IActionResult> UpdateQuery(string queryId, [FromBody] SaveQueryRequest request)
     {
-        string userId = User.FindFirst("userId")?.Value ?? "";
+        string userId = User.FindFirst("userid")?.Value ?? "";
         List<Dictionary<string, object>> queries = await _sqliteData.__n52971bcba71a75792dbd36ac("SqlGetSavedQueryById", new Dictionary<string, object>
         {
             { "queryId", queryId }
@@ -135,7 +135,7 @@ public class SavedQueriesController : ControllerBase
     [Route("{queryId}")]
     public async Task<IActionResult> DeleteQuery(string queryId)
     {
-        string userId = User.FindFirst("userId")?.Value ?? "";
+        string userId = User.FindFirst("userid")?.Value ?? "";
         bool isAdmin = User.FindFirst("role")?.Value == "admin";
         List<Dictionary<string, object>> queries = await _sqliteData.__n52971bcba71a75792dbd36ac("SqlGetSavedQueryById", new Dictionary<string, object> { { "queryId", queryId } });
         if (queries.Count == 0)

@@ -50,7 +50,7 @@ public class SchemaController : ControllerBase
     {
         try
         {
-            var conn = await _connectionService.GetByIdAsync(connectionId);
+            var conn = await _connectionService.GetConnectionByIdAsync(connectionId);
             if (conn == null)
                 return NotFound(new ErrorResponse("Connection not found."));
 
@@ -88,7 +88,7 @@ public class SchemaController : ControllerBase
     {
         try
         {
-            var conn = await _connectionService.GetByIdAsync(connectionId);
+            var conn = await _connectionService.GetConnectionByIdAsync(connectionId);
             if (conn == null)
                 return NotFound(new ErrorResponse("Connection not found."));
 
@@ -124,7 +124,7 @@ public class SchemaController : ControllerBase
     {
         try
         {
-            var conn = await _connectionService.GetByIdAsync(connectionId);
+            var conn = await _connectionService.GetConnectionByIdAsync(connectionId);
             if (conn == null)
                 return NotFound(new ErrorResponse("Connection not found."));
 
@@ -157,7 +157,7 @@ public class SchemaController : ControllerBase
     {
         try
         {
-            var conn = await _connectionService.GetByIdAsync(connectionId);
+            var conn = await _connectionService.GetConnectionByIdAsync(connectionId);
             if (conn == null)
                 return NotFound(new ErrorResponse("Connection not found."));
 
@@ -293,7 +293,7 @@ public class SchemaController : ControllerBase
 
     private async Task<DatabaseCollectionsResponse> GetMongoSchema(string connString)
     {
-        var dbs       = await _mongo.ListDatabaseNamesAsync(connString);
+        var dbs       = await _mongo.GetDatabasesAsync(connString);
         var databases = dbs.ToList();
         var collections = new Dictionary<string, object>();
 
@@ -301,7 +301,7 @@ public class SchemaController : ControllerBase
         // collection listing fails the whole request with a 500.
         foreach (var db in databases.Take(20))
         {
-            var cols = await _mongo.ListCollectionNamesAsync(connString, db);
+            var cols = await _mongo.GetCollectionsAsync(db, connString);
             collections[db] = cols.ToList();
         }
 

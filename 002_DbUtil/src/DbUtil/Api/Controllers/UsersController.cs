@@ -33,10 +33,10 @@ public class UsersController : ControllerBase
     {
         var maxUsers = await RetryLimitReader.ReadLimitAsync(_appState, ProcessEnvVarKeys.MaxUsers);
         var allUsers = await _usersData.GetAllAsync();
-        // A user counts as active only when "is_active" is present, non-null and converts to a
+        // A user counts as active only when "IsActive" is present, non-null and converts to a
         // nonzero integer; a missing or null value counts as inactive, and a non-numeric value
         // makes Convert throw.
-        var activeCount = allUsers.Count(u => u.TryGetValue("is_active", out var v) && v != null && Convert.ToInt64(v) != 0);
+        var activeCount = allUsers.Count(u => u.TryGetValue("IsActive", out var v) && v != null && Convert.ToInt64(v) != 0);
         // The check is for one more active user, so with a limit of 5 and 5 active users the
         // request gets 409, while 4 active users lets it through.
         if (activeCount + 1 > maxUsers)
@@ -126,5 +126,5 @@ public class UsersController : ControllerBase
     /// claim gets Forbid.
     /// </summary>
     private bool IsAdmin() =>
-        User.FindFirst(ClaimTypes.Role)?.Value == UserRoles.Admin;
+        User.FindFirst("role")?.Value == UserRoles.Admin;
 }
