@@ -24,9 +24,9 @@ su postgres -c "psql -qtc \"SELECT 1 FROM pg_database WHERE datname='dbutil_test
 
 # MariaDB
 mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
-if ! mysqladmin ping --silent 2>/dev/null; then
+if ! mysqladmin ping --silent >/dev/null 2>&1; then
    (mysqld_safe --bind-address=127.0.0.1 >/dev/null 2>&1 &)
-   for i in $(seq 30); do mysqladmin ping --silent 2>/dev/null && break; sleep 1; done
+   for i in $(seq 30); do mysqladmin ping --silent >/dev/null 2>&1 && break; sleep 1; done
 fi
 mysql -uroot -e "CREATE DATABASE IF NOT EXISTS dbutil_test;
    CREATE USER IF NOT EXISTS 'dbutil'@'127.0.0.1' IDENTIFIED BY 'dbutil';
