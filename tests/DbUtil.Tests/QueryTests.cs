@@ -64,7 +64,7 @@ public class QueryTests(ApiFixture api)
     [Theory]
     [InlineData(0, "Server=127.0.0.1,1;Database=x;User ID=a;Password=b;Connect Timeout=2")]
     [InlineData(4, "Data Source=127.0.0.1:1/XE;User Id=a;Password=b;Connection Timeout=2")]
-    public async Task Sql_server_and_oracle_queries_reach_their_driver(int type, string connString)
+    public async Task Sql_server_and_oracle_queries_and_schema_reach_their_driver(int type, string connString)
     {
         string id = api.CreateConnection($"driver-{type}", type, connString);
         try
@@ -73,6 +73,7 @@ public class QueryTests(ApiFixture api)
             string body = await response.Content.ReadAsStringAsync();
             Assert.True(response.StatusCode is HttpStatusCode.InternalServerError or HttpStatusCode.RequestTimeout, body);
             Assert.DoesNotContain("NotImplemented", body);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await api.Admin.GetAsync($"/v1/api/connections/{id}/schema")).StatusCode);
         }
         finally
         {
