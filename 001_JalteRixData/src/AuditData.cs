@@ -106,16 +106,8 @@ public class AuditData : IAuditData
         cmd.Parameters.AddWithValue(AppConstants.SqlParamLimit,  limit);
         cmd.Parameters.AddWithValue(AppConstants.SqlParamOffset, offset);
 
-        var list = new List<Dictionary<string, object?>>();
         await using var r = await cmd.ExecuteReaderAsync();
-        while (await r.ReadAsync())
-        {
-            var row = new Dictionary<string, object?>();
-            for (int i = 0; i < r.FieldCount; i++)
-                row[r.GetName(i)] = r.IsDBNull(i) ? null : r.GetValue(i);
-            list.Add(row);
-        }
-        return list;
+        return await SqliteData.ReadRowsAsync(r);
     }
 
     // Build the shared WHERE clauses (adds params to cmd)

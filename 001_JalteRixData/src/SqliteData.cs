@@ -46,6 +46,12 @@ public class SqliteData(string databasePath) : ISqliteData
         await using SqliteConnection connection = await OpenAsync();
         await using SqliteCommand command = CreateCommand(connection, sql, parameters);
         await using SqliteDataReader reader = await command.ExecuteReaderAsync();
+        return await ReadRowsAsync(reader);
+    }
+
+    /// <summary>Each row as a dictionary keyed by column name, DBNull as null.</summary>
+    internal static async Task<List<Dictionary<string, object?>>> ReadRowsAsync(SqliteDataReader reader)
+    {
         var rows = new List<Dictionary<string, object?>>();
         while (await reader.ReadAsync())
         {
