@@ -34,21 +34,35 @@ public static class LoggingBootstrap
         }
     }
 
+    /// <summary>
+    /// Keeps the day's file open for appending (shared for reading, so LogTail can read it) and
+    /// moves to a new file when the date changes.
+    /// </summary>
     private sealed class FileLoggerProvider(string directory) : ILoggerProvider
     {
         private readonly object _gate = new();
+        private string? _path;
+        private StreamWriter? _writer;
 
         public ILogger CreateLogger(string categoryName) => new FileLogger(this, categoryName);
 
-        public void Dispose() { }
+        public void Dispose()
+        {
+            lock (_gate) _writer?.Dispose();
+        }
 
         internal void Write(string entry)
         {
-            DateTimeOffset now = DateTimeOffset.Now;
-            string path = Path.Combine(directory, FilePattern.Replace("*", now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)));
+            string path = Path.Combine(directory, FilePattern.Replace("*", DateTimeOffset.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)));
             lock (_gate)
             {
-                File.AppendAllText(path, entry);
+                if (path != _path)
+                {
+                    _writer?.Dispose();
+                    _writer = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+                    _path = path;
+                }
+                _writer!.Write(entry);
             }
         }
 
