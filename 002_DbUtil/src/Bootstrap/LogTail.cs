@@ -46,15 +46,14 @@ public static class LogTail
         }
 
         var recent = entries.Where(e => e.Time >= now - window && e.Time <= now).ToList();
-        var kept = new List<(DateTimeOffset Time, string Text)>();
-        int bytes = 0;
-        for (int i = recent.Count - 1; i >= 0; i--)
+        int start = recent.Count, bytes = 0;
+        for (; start > 0; start--)
         {
-            int size = Encoding.UTF8.GetByteCount(recent[i].Text) + 1;
+            int size = Encoding.UTF8.GetByteCount(recent[start - 1].Text) + 1;
             if (bytes + size > maxBytes) break;
             bytes += size;
-            kept.Insert(0, recent[i]);
         }
+        var kept = recent[start..];
 
         return new LogSlice
         {
