@@ -22,6 +22,14 @@ public class SavedQueriesTests(ApiFixture api)
 
             Assert.Equal(["own", "shared"], (await Titles(api.User, "my")).Order());
             Assert.Equal(["shared"], await Titles(second, "team"));
+            Assert.Equal(HttpStatusCode.NotFound, (await second.GetAsync($"/v1/api/saved-queries/{own}")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await second.GetAsync($"/v1/api/saved-queries/{shared}")).StatusCode);
+            foreach (var reader in new[] { api.User, api.Admin })
+                foreach (var query in new[] { own, shared })
+                    Assert.Equal(HttpStatusCode.OK, (await reader.GetAsync($"/v1/api/saved-queries/{query}")).StatusCode);
+            var adminTeam = await Titles(api.Admin, "team");
+            Assert.Contains("shared", adminTeam);
+            Assert.DoesNotContain("own", adminTeam);
             Assert.Equal(HttpStatusCode.Forbidden, (await second.PutAsJsonAsync($"/v1/api/saved-queries/{shared}", new { title = "x", queryText = "SELECT 2" })).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await second.DeleteAsync($"/v1/api/saved-queries/{shared}")).StatusCode);
 

@@ -395,9 +395,15 @@ public static class SqlScripts
     /// </summary>
     public const string SqlGetSavedQueriesTeam = SelectSavedQuery + " WHERE IsTeam = 1 AND CreatedBy <> @userId ORDER BY UpdatedAt DESC, Title;";
 
-    public const string SqlGetSavedQueriesAdmin = SelectSavedQuery + " ORDER BY UpdatedAt DESC, Title;";
+    /// <summary>
+    /// The queries that every user shares with the team, the admin's own included.
+    /// </summary>
+    public const string SqlGetSavedQueriesAdmin = SelectSavedQuery + " WHERE IsTeam = 1 ORDER BY UpdatedAt DESC, Title;";
 
-    public const string SqlGetSavedQueryById = SelectSavedQuery + " WHERE QueryId = @queryId;";
+    /// <summary>
+    /// One query, for its owner, for anyone when it is shared, and for an admin (@isAdmin = 1).
+    /// </summary>
+    public const string SqlGetSavedQueryById = SelectSavedQuery + " WHERE QueryId = @queryId AND (CreatedBy = @userId OR IsTeam = 1 OR @isAdmin = 1);";
 
     public const string SqlInsertSavedQuery = @"
             INSERT INTO SavedQueries (QueryId, Title, Description, QueryText, ConnectionId, IsTeam, CreatedBy, CreatedByEmail, CreatedAt, UpdatedAt)

@@ -102,7 +102,9 @@ public class SavedQueriesController : ControllerBase
         string userId = User.FindFirst("userid")?.Value ?? "";
         List<Dictionary<string, object>> queries = await _sqliteData.__n52971bcba71a75792dbd36ac("SqlGetSavedQueryById", new Dictionary<string, object>
         {
-            { "queryId", queryId }
+            { "queryId", queryId },
+            { "userId", userId },
+            { "isAdmin", 0 }
         });
         if (queries.Count == 0)
         {
@@ -137,7 +139,7 @@ public class SavedQueriesController : ControllerBase
     {
         string userId = User.FindFirst("userid")?.Value ?? "";
         bool isAdmin = User.FindFirst("role")?.Value == "admin";
-        List<Dictionary<string, object>> queries = await _sqliteData.__n52971bcba71a75792dbd36ac("SqlGetSavedQueryById", new Dictionary<string, object> { { "queryId", queryId } });
+        List<Dictionary<string, object>> queries = await _sqliteData.__n52971bcba71a75792dbd36ac("SqlGetSavedQueryById", new Dictionary<string, object> { { "queryId", queryId }, { "userId", userId }, { "isAdmin", isAdmin ? 1 : 0 } });
         if (queries.Count == 0)
         {
             return NotFound(new ErrorResponse("SavedQueryNotFound"));
