@@ -35,7 +35,7 @@ mysql -uroot -e "CREATE DATABASE IF NOT EXISTS dbutil_test;
    GRANT ALL ON dbutil_test.* TO 'dbutil'@'localhost';" >&2
 
 # Redis
-redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --daemonize yes >&2
+redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --daemonize yes --save '' --dir /tmp >&2
 
 echo "export DBUTIL_TEST_PG='Host=127.0.0.1;Port=5432;Database=dbutil_test;Username=dbutil;Password=dbutil'"
 echo "export DBUTIL_TEST_MYSQL='Server=127.0.0.1;Port=3306;Database=dbutil_test;User ID=dbutil;Password=dbutil'"
