@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs (when missing) and starts PostgreSQL, MariaDB and Redis on 127.0.0.1 with a test
-# database and user, then prints the connection strings that the tests read.
+# database and user, builds and starts the MongoDB stand-in (stubs/MongoStub), then prints the
+# connection strings that the tests read.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 need=()
@@ -37,6 +38,16 @@ mysql -uroot -e "CREATE DATABASE IF NOT EXISTS dbutil_test;
 # Redis
 redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --daemonize yes --save '' --dir /tmp >&2
 
+# MongoDB stand-in
+mongo_up() { (exec 3<>/dev/tcp/127.0.0.1/27017) 2>/dev/null; }
+if ! mongo_up; then
+   stub="$(dirname "$0")/../stubs/MongoStub"
+   dotnet build "$stub" -nologo -v q -c Release >&2
+   (setsid dotnet "$stub/bin/Release/net10.0/MongoStub.dll" 27017 >/dev/null 2>&1 &)
+   for i in $(seq 30); do mongo_up && break; sleep 1; done
+fi
+
 echo "export DBUTIL_TEST_PG='Host=127.0.0.1;Port=5432;Database=dbutil_test;Username=dbutil;Password=dbutil'"
 echo "export DBUTIL_TEST_MYSQL='Server=127.0.0.1;Port=3306;Database=dbutil_test;User ID=dbutil;Password=dbutil'"
 echo "export DBUTIL_TEST_REDIS='127.0.0.1:6379'"
+echo "export DBUTIL_TEST_MONGO='mongodb://127.0.0.1:27017'"

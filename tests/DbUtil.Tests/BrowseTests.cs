@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using DbUtil.Entities.Responses;
 using JalteRix.Business.Parsers;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using MySqlConnector;
 using Npgsql;
 using StackExchange.Redis;
@@ -94,6 +96,49 @@ public class BrowseTests(ApiFixture api)
             Assert.Equal(2, ApiFixture.Json(await api.Admin.GetAsync($"/v1/api/connections/{id}/redis/key?name=t:list")).GetProperty("value").GetArrayLength());
             Assert.Equal("none", ApiFixture.Json(await api.Admin.GetAsync($"/v1/api/connections/{id}/redis/key?name=t:missing")).GetProperty("type").GetString());
             Assert.Equal(HttpStatusCode.NotFound, (await api.Admin.GetAsync("/v1/api/connections/none/redis/keys")).StatusCode);
+        }
+        finally
+        {
+            api.DeleteConnection(id);
+        }
+    }
+
+    [Fact]
+    public async Task Mongo_databases_collections_and_filtered_finds_are_read_through_the_api()
+    {
+        string server = ApiFixture.Server("DBUTIL_TEST_MONGO");
+        string database = "shop" + Guid.NewGuid().ToString("N")[..8];
+        var db = new MongoClient(server).GetDatabase(database);
+        await db.GetCollection<BsonDocument>("orders").InsertManyAsync(
+            [new() { { "item", "a" }, { "qty", 1 } }, new() { { "item", "b" }, { "qty", 5 } }, new() { { "item", "c" }, { "qty", 9 } }]);
+        await db.GetCollection<BsonDocument>("customers").InsertOneAsync(new() { { "name", "x" } });
+        string id = api.CreateConnection("mongo-stub", 1, server);
+        try
+        {
+            Assert.Contains(database, await api.Admin.GetFromJsonAsync<List<string>>($"/v1/api/connections/{id}/databases"));
+            Assert.Equal(["customers", "orders"], (await api.Admin.GetFromJsonAsync<List<string>>($"/v1/api/connections/{id}/collections?database={database}"))!.Order());
+
+            string filter = "{\"qty\": {\"$gt\": 1}}";
+            var found = ApiFixture.Json(await api.Admin.PostAsJsonAsync($"/v1/api/connections/{id}/mongo-query", new { database, collection = "orders", filter }));
+            Assert.Equal(2, found.GetProperty("count").GetInt32());
+            Assert.DoesNotContain("\"a\"", found.GetProperty("documents").ToString());
+            var limited = ApiFixture.Json(await api.Admin.PostAsJsonAsync($"/v1/api/connections/{id}/mongo-query", new { database, collection = "orders", filter, limit = 1 }));
+            Assert.Equal(1, limited.GetProperty("count").GetInt32());
+
+            var rows = ApiFixture.Json(await api.Admin.PostAsJsonAsync($"/v1/api/query/{id}", new { database, collection = "orders", filter = System.Text.Json.JsonDocument.Parse(filter).RootElement }));
+            Assert.Equal(["b", "c"], rows.EnumerateArray().Select(r => r.GetProperty("item").GetString()).Order());
+            var unknown = await api.Admin.PostAsJsonAsync($"/v1/api/query/{id}", new { database, collection = "orders", filter = new { qty = new Dictionary<string, int[]> { ["$mod"] = [2, 1] } } });
+            Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
+
+            await using var audit = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(api.DataDir, "audit.db")}");
+            await audit.OpenAsync();
+            var cmd = audit.CreateCommand();
+            cmd.CommandText = "SELECT Status || ':' || RowsReturned FROM AuditLog WHERE ConnectionId = @id ORDER BY Id";
+            cmd.Parameters.AddWithValue("@id", id);
+            var audited = new List<string>();
+            await using (var reader = await cmd.ExecuteReaderAsync())
+                while (await reader.ReadAsync()) audited.Add(reader.GetString(0));
+            Assert.Equal(["Success:2", "Error:0"], audited);
         }
         finally
         {
