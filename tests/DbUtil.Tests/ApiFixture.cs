@@ -54,6 +54,20 @@ public sealed class ApiFixture : IDisposable
         return Json(response).GetProperty("connectionId").GetString()!;
     }
 
+    /// <summary>The audit rows of a connection, oldest first, as the given SQL expression over AuditLog.</summary>
+    public List<string> Audited(string connectionId, string expression)
+    {
+        using var audit = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(DataDir, "audit.db")}");
+        audit.Open();
+        var cmd = audit.CreateCommand();
+        cmd.CommandText = $"SELECT {expression} FROM AuditLog WHERE ConnectionId = @id ORDER BY Id";
+        cmd.Parameters.AddWithValue("@id", connectionId);
+        var rows = new List<string>();
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read()) rows.Add(reader.GetString(0));
+        return rows;
+    }
+
     public void DeleteConnection(string id) => Admin.DeleteAsync($"/v1/api/connections/{id}").Result.EnsureSuccessStatusCode();
 
     /// <summary>A connection string from the environment that .ci/services.sh sets up.</summary>

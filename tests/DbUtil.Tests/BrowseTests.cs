@@ -130,15 +130,7 @@ public class BrowseTests(ApiFixture api)
             var unknown = await api.Admin.PostAsJsonAsync($"/v1/api/query/{id}", new { database, collection = "orders", filter = new { qty = new Dictionary<string, int[]> { ["$mod"] = [2, 1] } } });
             Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
 
-            await using var audit = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(api.DataDir, "audit.db")}");
-            await audit.OpenAsync();
-            var cmd = audit.CreateCommand();
-            cmd.CommandText = "SELECT Status || ':' || RowsReturned FROM AuditLog WHERE ConnectionId = @id ORDER BY Id";
-            cmd.Parameters.AddWithValue("@id", id);
-            var audited = new List<string>();
-            await using (var reader = await cmd.ExecuteReaderAsync())
-                while (await reader.ReadAsync()) audited.Add(reader.GetString(0));
-            Assert.Equal(["Success:2", "Error:0"], audited);
+            Assert.Equal(["Success:2", "Error:0"], api.Audited(id, "Status || ':' || RowsReturned"));
         }
         finally
         {

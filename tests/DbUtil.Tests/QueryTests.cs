@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using JalteRix.Business.Parsers;
 using JalteRix.Data;
 using DbUtil.Entities.Responses;
-using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using Npgsql;
 
@@ -43,15 +42,8 @@ public class QueryTests(ApiFixture api)
             Assert.Equal(HttpStatusCode.NotFound, (await api.User.PostAsJsonAsync("/v1/api/query/none", new { queryText = "SELECT 1" })).StatusCode);
             Assert.Equal(2L, await Execute(type, connString, "SELECT COUNT(*) FROM q_items"));
 
-            await using var audit = new SqliteConnection($"Data Source={Path.Combine(api.DataDir, "audit.db")}");
-            await audit.OpenAsync();
-            var cmd = audit.CreateCommand();
-            cmd.CommandText = "SELECT Status, QueryText, UserId FROM AuditLog WHERE ConnectionId = @id ORDER BY Id";
-            cmd.Parameters.AddWithValue("@id", id);
-            var audited = new List<string>();
-            await using (var reader = await cmd.ExecuteReaderAsync())
-                while (await reader.ReadAsync()) { audited.Add(reader.GetString(0)); Assert.Equal(api.UserId, reader.GetString(2)); }
-            Assert.Equal(["Success", "Error", "Rejected", "Rejected"], audited);
+            Assert.Equal(["Success", "Error", "Rejected", "Rejected"], api.Audited(id, "Status"));
+            Assert.All(api.Audited(id, "UserId"), u => Assert.Equal(api.UserId, u));
         }
         finally
         {
