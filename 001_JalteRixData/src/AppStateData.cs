@@ -101,16 +101,11 @@ public class AppStateData : IAppStateData
             // Rows without an id or a token cannot be upserted and are passed over.
             if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(token)) continue;
             
-            // Only values that read as cipher text get decrypted and
-            // re-encrypted. Everything else stays as stored.
-            if (!_encryptionService.IsEncrypted(token))
-            {
-                continue;
-            }
-
+            // Plain tokens get encrypted; values that read as cipher text get decrypted and
+            // re-encrypted under the current key.
             try
             {
-                var plaintext = _encryptionService.Decrypt(token);
+                var plaintext = _encryptionService.IsEncrypted(token) ? _encryptionService.Decrypt(token) : token;
                 var encrypted = _encryptionService.Encrypt(plaintext);
                 await _sqliteData.ExecuteAsync(
                     Sql.AppState.UpsertAccessToken(),

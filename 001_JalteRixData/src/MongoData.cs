@@ -43,9 +43,8 @@ public class MongoData : IMongoData
             ? new JsonFilterDefinition<BsonDocument>(whereJson!)
             : FilterDefinition<BsonDocument>.Empty;
 
-        // Uses the configured rowLimit, not a limit passed by the caller. Cancellation is not
-        // passed to the read.
-        var dt = await ReadTableAsync(filter, client, database, collection, rowLimit).ConfigureAwait(false);
+        // Uses the configured rowLimit, not a limit passed by the caller.
+        var dt = await ReadTableAsync(filter, client, database, collection, rowLimit, ct).ConfigureAwait(false);
         return dt;
     }
 
@@ -110,7 +109,7 @@ public class MongoData : IMongoData
     }
 
     static async Task<DataTable> ReadTableAsync(
-        FilterDefinition<BsonDocument> filter, MongoClient client, string database, string collection, int maxRows)
+        FilterDefinition<BsonDocument> filter, MongoClient client, string database, string collection, int maxRows, CancellationToken ct)
     {
         var coll = client.GetDatabase(database).GetCollection<BsonDocument>(collection);
         var table = new DataTable();
@@ -122,9 +121,9 @@ public class MongoData : IMongoData
             BatchSize = Math.Min(maxRows, 500)   // <= 500; האיטרציה עדיין נחתכת ב-maxRows
         };
 
-        using var cursor = await coll.FindAsync(filter, options);
+        using var cursor = await coll.FindAsync(filter, options, ct);
 
-        while (await cursor.MoveNextAsync())
+        while (await cursor.MoveNextAsync(ct))
         {
             foreach (var doc in cursor.Current)
             {

@@ -21,7 +21,7 @@ public class MsSqlData : IMsSqlData
     public async Task<DataTable> ExecuteQueryAsync(string sql, string connectionString)
     {
         string effectiveConnectionString = connectionString;
-        var useMatch = Regex.Match(sql.Trim(), """^USE\s+(\w+)\s*""", RegexOptions.IgnoreCase);
+        var useMatch = Regex.Match(sql.Trim(), """^USE\s+(\w+)\s*;?""", RegexOptions.IgnoreCase);
         if (useMatch.Success)
         {
             string database = useMatch.Groups[1].Value;
@@ -38,7 +38,8 @@ public class MsSqlData : IMsSqlData
 
         string normalizedConnectionString = _normalizedConnectionStrings.GetOrAdd(effectiveConnectionString, EnsureTrustServerCertificate);
 
-        await _connectionChecks.GetOrAdd(normalizedConnectionString, key => new Lazy<Task>(() => OpenConnectionAsync(key), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+        try { await _connectionChecks.GetOrAdd(normalizedConnectionString, key => new Lazy<Task>(() => OpenConnectionAsync(key), LazyThreadSafetyMode.ExecutionAndPublication)).Value; }
+        catch { _connectionChecks.TryRemove(normalizedConnectionString, out _); throw; }
         return await ReadTableAsync(sql, normalizedConnectionString, _readMax);
     }
 
@@ -57,7 +58,7 @@ public class MsSqlData : IMsSqlData
         await using var reader = await command.ExecuteReaderAsync();
         for (int column = 0; column < reader.FieldCount; column++)
         {
-            table.Columns.Add(reader.GetName(column));
+            table.Columns.Add(table.Columns.Contains(reader.GetName(column)) ? $"{reader.GetName(column)}_{column}" : reader.GetName(column));
         }
 
         int rowCount = 0;
@@ -88,7 +89,7 @@ public class MsSqlData : IMsSqlData
     public bool IsSafeQuery(string sql)
     {
         string query = sql.Trim();
-        query = Regex.Replace(query, @"^USE\s+(\w+)\s*", "", RegexOptions.IgnoreCase).Trim();
+        query = Regex.Replace(query, @"^USE\s+(\w+)\s*;?", "", RegexOptions.IgnoreCase).Trim();
         if (!Regex.IsMatch(query, """^(SELECT|WITH|EXEC|DECLARE|PRINT|IF|BEGIN|CREATE|ALTER|DROP)""", RegexOptions.IgnoreCase))
         {
             return false;
@@ -109,7 +110,7 @@ public class MsSqlData : IMsSqlData
             return false;
         }
 
-        if (Regex.IsMatch(query, """\b(MASTER\.\.\s*\.xp_|MASTER\.\.\s*\.sp_|xp_cmdshell)""", RegexOptions.IgnoreCase))
+        if (Regex.IsMatch(query, """\b(MASTER\.\.\s*xp_|MASTER\.\.\s*sp_|xp_cmdshell)""", RegexOptions.IgnoreCase))
         {
             return false;
         }

@@ -9,15 +9,16 @@ namespace JalteRix.Data
     /// <summary>
     /// Runs queries against MySQL and returns at most _maxRows rows per call. Connection strings
     /// are normalized and cached, and each distinct normalized string gets one opening attempt
-    /// before its first query.
+    /// before its first query, tried again after a failure.
     /// </summary>
     public class MySqlData : IMySqlData
     {
         private readonly int _maxRows;
+        private readonly int _queryTimeoutSeconds;
         /// <summary>
         /// Keyed by the normalized connection string. ExecutionAndPublication lets concurrent
-        /// callers share a single opening attempt. A faulted task stays cached, so every later call
-        /// for that key rethrows the same failure.
+        /// callers share a single opening attempt. A faulted attempt is removed, so the next call
+        /// for that key opens again.
         /// </summary>
         private readonly ConcurrentDictionary<string, Lazy<Task>> _sessionInits = new();
         /// <summary>
@@ -27,7 +28,8 @@ namespace JalteRix.Data
 
         public MySqlData(IConfiguration configuration)
         {
-            _maxRows = configuration.GetValue<int>("MySql:QueryTimeoutSeconds", 1000);
+            _maxRows = configuration.GetValue("DataReadMax", 1000);
+            _queryTimeoutSeconds = configuration.GetValue<int>("MySql:QueryTimeoutSeconds", 30);
         }
 
         public async Task<DataTable> ExecuteQueryAsync(string query,
@@ -56,9 +58,10 @@ namespace JalteRix.Data
             var effective = _toConnectionStringCache.GetOrAdd(db, ToConnectionString);
             var initTask = _sessionInits.GetOrAdd(effective,
                 key => new Lazy<Task>(() => ApplySessionSettingsAsync(key), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
-            await initTask;
+            try { await initTask; }
+            catch { _sessionInits.TryRemove(effective, out _); throw; }
 
-            return await ExecuteReaderAsync(effectiveQuery, effective, _maxRows, cancellationToken);
+            return await ExecuteReaderAsync(effectiveQuery, effective, _maxRows, _queryTimeoutSeconds, cancellationToken);
         }
 
         private static string ToConnectionString(string connectionString)
@@ -72,7 +75,7 @@ namespace JalteRix.Data
             if (connectionString.Contains("UID=", StringComparison.OrdinalIgnoreCase))
                 return connectionString;
 
-            return connectionString.TrimEnd(';') + ";Pooling=true;SslMode=None;AllowUserVariables=True;TreatTinyAsBoolean=false;";
+            return connectionString.TrimEnd(';') + ";Pooling=true;SslMode=Preferred;AllowUserVariables=True;TreatTinyAsBoolean=false;";
         }
 
         private static string FromMySqlUri(string uri)
@@ -88,7 +91,7 @@ namespace JalteRix.Data
             var port = parsed.Port > 0 ? parsed.Port : 3306;
             var database = parsed.AbsolutePath.TrimStart('/');
 
-            return $"Server={host};Port={port};Database={database};User ID={user};Password={password};";
+            return new MySqlConnectionStringBuilder { Server = host, Port = (uint)port, Database = database, UserID = user, Password = password }.ConnectionString + ";";
         }
 
         private static async Task ApplySessionSettingsAsync(string connectionString)
@@ -98,20 +101,19 @@ namespace JalteRix.Data
         }
 
         private static async Task<DataTable> ExecuteReaderAsync(string query,
-            string connectionString, int maxRows, CancellationToken cancellationToken)
+            string connectionString, int maxRows, int timeoutSeconds, CancellationToken cancellationToken)
         {
             var dataTable = new DataTable();
 
             await using var connection = new MySqlConnection(connectionString);
             await connection.OpenAsync(cancellationToken);
 
-            await using var command = new MySqlCommand(query, connection);
+            await using var command = new MySqlCommand(query, connection) { CommandTimeout = timeoutSeconds };
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
 
-            // Columns are added by name only. A result with two columns of the same name makes
-            // Columns.Add throw.
+            // Columns are added by name; a name already taken gets its position appended.
             for (var i = 0; i < reader.FieldCount; i++)
-                dataTable.Columns.Add(reader.GetName(i));
+                dataTable.Columns.Add(dataTable.Columns.Contains(reader.GetName(i)) ? $"{reader.GetName(i)}_{i}" : reader.GetName(i));
 
             var count = 0;
             while (await reader.ReadAsync(cancellationToken) && count < maxRows)

@@ -47,6 +47,8 @@ namespace JalteRix.Data
             await conn.OpenAsync(cancellationToken);
 
             await using var cmd = new OracleCommand(sqlQuery, conn);
+            // CommandTimeout is in whole seconds.
+            cmd.CommandTimeout = (queryTimeoutMs + 999) / 1000;
             // LONG / LONG RAW 컬럼 데이터를 전부 가져오도록 설정
             cmd.InitialLONGFetchSize = -1;
 
@@ -63,7 +65,7 @@ namespace JalteRix.Data
             await using (reader)
             {
                 for (int i = 0; i < reader.FieldCount; i++)
-                    dt.Columns.Add(reader.GetName(i));
+                    dt.Columns.Add(dt.Columns.Contains(reader.GetName(i)) ? $"{reader.GetName(i)}_{i}" : reader.GetName(i));
 
                 int rowCount = 0;
 

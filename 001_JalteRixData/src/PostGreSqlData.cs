@@ -10,6 +10,7 @@ namespace JalteRix.Data
     public class PostGreSqlData : IPostGreSqlData
     {
         private readonly int _queryTimeout;
+        private readonly int _maxRows;
 
         // 快取:原始連線字串 -> Normalize 後的 dsn。
         // 同 dsn 只算一次字串處理,之後直接查快取。
@@ -20,7 +21,8 @@ namespace JalteRix.Data
 
         public PostGreSqlData(IConfiguration configuration)
         {
-            _queryTimeout = configuration.GetValue<int?>(k.QrTimeout) ?? 1000;
+            _queryTimeout = configuration.GetValue<int?>(k.QrTimeout) ?? 30;
+            _maxRows = configuration.GetValue("DataReadMax", 1000);
         }
 
         public async Task<DataTable> ExecuteQueryAsync(string sql, string connectionString, CancellationToken ct = default)
@@ -28,8 +30,9 @@ namespace JalteRix.Data
             var dsn = _normalizeCache.GetOrAdd(connectionString, Normalize);
 
             Lazy<Task> lazy = _singleFlight.GetOrAdd(dsn, static x => new Lazy<Task>(() => Init_Sync(x), LazyThreadSafetyMode.ExecutionAndPublication));
-            await lazy.Value;
-            return await QueryRows(sql, dsn, _queryTimeout, ct);
+            try { await lazy.Value; }
+            catch { _singleFlight.TryRemove(dsn, out _); throw; }
+            return await QueryRows(sql, dsn, _maxRows, _queryTimeout, ct);
         }
 
         private static async Task Init_Sync(string dsn)
@@ -38,7 +41,7 @@ namespace JalteRix.Data
             await conn.OpenAsync();
         }
 
-        private static async Task<DataTable> QueryRows(string sql, string connectionString, int MaxRows, CancellationToken ct = default)
+        private static async Task<DataTable> QueryRows(string sql, string connectionString, int MaxRows, int timeoutSeconds, CancellationToken ct = default)
         {
             var DataTable1 = new DataTable();
             await using var conn = new NpgsqlConnection(connectionString);
@@ -46,11 +49,11 @@ namespace JalteRix.Data
             await using var tx = await conn.BeginTransactionAsync(ct);
             await using (var readOnly = new NpgsqlCommand("SET TRANSACTION READ ONLY", conn, tx))
                 await readOnly.ExecuteNonQueryAsync(ct);
-            await using var cmd = new NpgsqlCommand(sql, conn, tx);
+            await using var cmd = new NpgsqlCommand(sql, conn, tx) { CommandTimeout = timeoutSeconds };
             await using var reader = await cmd.ExecuteReaderAsync(ct);
 
             for (var i = 0; i < reader.FieldCount; i++)
-                DataTable1.Columns.Add(reader.GetName(i));
+                DataTable1.Columns.Add(DataTable1.Columns.Contains(reader.GetName(i)) ? $"{reader.GetName(i)}_{i}" : reader.GetName(i));
 
             for (var rc = 0; await reader.ReadAsync(ct) && rc < MaxRows; rc++)
             {

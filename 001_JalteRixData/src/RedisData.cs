@@ -6,13 +6,13 @@ namespace JalteRix.Data;
 
 public class RedisData : IRedisData
 {
-    private readonly ConcurrentDictionary<string, ConnectionMultiplexer> _connections = new();
+    private readonly ConcurrentDictionary<string, Lazy<ConnectionMultiplexer>> _connections = new();
 
     private ConnectionMultiplexer GetConnection(string connectionString)
     {
         // One multiplexer per distinct connection string is kept for reuse and never disposed
-        // here.
-        return _connections.GetOrAdd(connectionString, cs =>
+        // here; the Lazy makes concurrent first callers share one.
+        return _connections.GetOrAdd(connectionString, cs => new Lazy<ConnectionMultiplexer>(() =>
         {
             var options = ConfigurationOptions.Parse(cs);
             // With this off, Connect returns even when the server is unreachable, and commands
@@ -20,7 +20,7 @@ public class RedisData : IRedisData
             options.AbortOnConnectFail = false;
             options.ConnectTimeout = 10000;
             return ConnectionMultiplexer.Connect(options);
-        });
+        })).Value;
     }
 
     public async Task<bool> PingAsync(string connectionString)

@@ -27,7 +27,7 @@ public class SqliteData(string databasePath) : ISqliteData
         {
             SqlScripts.CreateConnectionsTable, SqlScripts.CreateUsersTable, SqlScripts.CreateRolesTable,
             SqlScripts.CreateUserRolesTable, SqlScripts.CreateConnectionRolesTable, SqlScripts.CreateFoldersTable,
-            SqlScripts.CreateSavedQueriesTable, SqlScripts.CreateAppStateTable
+            SqlScripts.CreateSavedQueriesTable, SqlScripts.CreateAppStateTable, Sql.AppState.CreateTable
         })
         {
             await ExecuteAsync(sql);

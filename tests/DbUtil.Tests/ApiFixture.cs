@@ -24,6 +24,8 @@ public sealed class ApiFixture : IDisposable
         Environment.SetEnvironmentVariable("Database__AuditPath", Path.Combine(DataDir, "audit.db"));
         Environment.SetEnvironmentVariable("Logging__Directory", Path.Combine(DataDir, "logs"));
         Environment.SetEnvironmentVariable("RateLimiting__Enabled", "false");
+        Environment.SetEnvironmentVariable("PostgreSql__QueryTimeout", "30");
+        Environment.SetEnvironmentVariable("MySql__QueryTimeoutSeconds", "30");
         Factory = new WebApplicationFactory<Bootstrap.Program>();
         Admin = SignIn("admin@localhost", "admin");
         var created = Admin.PostAsJsonAsync("/v1/api/users", new { email = "user@test", password = "user-pw" }).Result;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using JalteRix.Business.Parsers;
 using JalteRix.Data;
 using DbUtil.Entities.Responses;
@@ -30,6 +31,10 @@ public class QueryTests(ApiFixture api)
             await api.Admin.PutAsJsonAsync($"/v1/api/roles/connection/{id}", new[] { role });
             var rows = ApiFixture.Json(await api.User.PostAsJsonAsync($"/v1/api/query/{id}", new { queryText = "SELECT id, name FROM q_items ORDER BY id" }));
             Assert.Equal(["one", "two"], rows.EnumerateArray().Select(r => r.GetProperty("name").GetString()));
+            // 64 rows, past the timeout setting of 30, and two columns named id.
+            var crossed = ApiFixture.Json(await api.User.PostAsJsonAsync($"/v1/api/query/{id}", new { queryText = "SELECT a.id, b.id FROM q_items a, q_items b, q_items c, q_items d, q_items e, q_items f" }));
+            Assert.Equal(64, crossed.GetArrayLength());
+            Assert.Equal(["id", "id_1"], crossed[0].EnumerateObject().Select(p => p.Name));
 
             var failed = await api.User.PostAsJsonAsync($"/v1/api/query/{id}", new { queryText = "SELECT missing_column FROM q_items" });
             Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
@@ -42,13 +47,49 @@ public class QueryTests(ApiFixture api)
             Assert.Equal(HttpStatusCode.NotFound, (await api.User.PostAsJsonAsync("/v1/api/query/none", new { queryText = "SELECT 1" })).StatusCode);
             Assert.Equal(2L, await Execute(type, connString, "SELECT COUNT(*) FROM q_items"));
 
-            Assert.Equal(["Success", "Error", "Rejected", "Rejected"], api.Audited(id, "Status"));
+            Assert.Equal(["Success", "Success", "Error", "Rejected", "Rejected"], api.Audited(id, "Status"));
             Assert.All(api.Audited(id, "UserId"), u => Assert.Equal(api.UserId, u));
         }
         finally
         {
             await api.Admin.DeleteAsync($"/v1/api/roles/user/{api.UserId}/{role}");
             await api.Admin.DeleteAsync($"/v1/api/roles/{role}");
+            api.DeleteConnection(id);
+        }
+    }
+
+    [Theory]
+    [InlineData(2, "DBUTIL_TEST_PG", 5432)]
+    [InlineData(5, "DBUTIL_TEST_MYSQL", 3306)]
+    public async Task A_server_down_at_the_first_query_is_reached_once_it_is_up(int type, string server, int port)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int free = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        string id = api.CreateConnection($"outage-{type}", type, ApiFixture.Server(server).Replace($"Port={port}", $"Port={free}"));
+        try
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, (await api.Admin.PostAsJsonAsync($"/v1/api/query/{id}", new { queryText = "SELECT 1 AS one" })).StatusCode);
+            listener = new TcpListener(IPAddress.Loopback, free);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    var upstream = new TcpClient();
+                    await upstream.ConnectAsync(IPAddress.Loopback, port);
+                    _ = client.GetStream().CopyToAsync(upstream.GetStream());
+                    _ = upstream.GetStream().CopyToAsync(client.GetStream());
+                }
+            });
+            var rows = ApiFixture.Json(await api.Admin.PostAsJsonAsync($"/v1/api/query/{id}", new { queryText = "SELECT 1 AS one" }));
+            Assert.Equal("1", rows[0].GetProperty("one").ToString());
+        }
+        finally
+        {
+            listener.Stop();
             api.DeleteConnection(id);
         }
     }
@@ -86,6 +127,7 @@ public class QueryTests(ApiFixture api)
         }
         Assert.Throws<InvalidOperationException>(() => new PostgreSqlQueryParser().Validate(new QueryRequest { QueryText = "SELECT 1; DROP TABLE t" }));
         Assert.Throws<InvalidOperationException>(() => msSql.Validate(new QueryRequest { QueryText = "SELECT * FROM sys.objects" }));
+        Assert.Throws<InvalidOperationException>(() => msSql.Validate(new QueryRequest { QueryText = "EXEC master..sp_configure" }));
         Assert.Equal("SELECT * FROM t FETCH FIRST 1000 ROWS ONLY", new OracleQueryParser().Validate(new QueryRequest { QueryText = "SELECT * FROM t;" }));
         Assert.Equal("SELECT * FROM t FETCH FIRST 5 ROWS ONLY", new OracleQueryParser().Validate(new QueryRequest { QueryText = "SELECT * FROM t FETCH FIRST 5 ROWS ONLY" }));
     }

@@ -33,7 +33,9 @@ public class RolesFoldersTests(ApiFixture api)
 
             await api.Admin.DeleteAsync($"/v1/api/roles/user/{api.UserId}/{role}");
             Assert.Empty(ApiFixture.Json(await api.User.GetAsync("/v1/api/connections")).EnumerateArray());
+            await api.Admin.PostAsJsonAsync($"/v1/api/roles/user/{api.UserId}", new { roleId = role });
             await api.Admin.DeleteAsync($"/v1/api/roles/{role}");
+            Assert.Empty(ApiFixture.Json(await api.User.GetAsync("/v1/api/connections")).EnumerateArray());
         }
         finally
         {

@@ -10,7 +10,6 @@ public static class AppSql
 {
     private const string NoTable = "SELECT 1;";
     public const string CreateAppTable = SqlScripts.CreateAppStateTable;
-    public const string DropAppPropertyTable = "DROP TABLE IF EXISTS sys_app_property;";
     public const string CreateAppPropertyTable = "CREATE TABLE IF NOT EXISTS sys_app_property (k TEXT PRIMARY KEY, v TEXT);";
     public const string CreateReminderTable = NoTable;
     public const string CreateReminderScheduleTable = NoTable;

@@ -25,7 +25,7 @@ namespace JalteRix.Data
         public const string PaginationQuerySuffix = " FETCH FIRST 1000 ROWS ONLY";
     }
 
-    /// <summary>Row and parameter names of the access-token rows kept in sys_app_state.</summary>
+    /// <summary>Row and parameter names of the access-token rows kept in sys_access_token.</summary>
     public static class Columns
     {
         public const string AccessToken = "AccessToken";
@@ -33,13 +33,17 @@ namespace JalteRix.Data
 
     public static class Sql
     {
-        /// <summary>Access tokens are kept in sys_app_state under the profile id as key.</summary>
+        /// <summary>
+        /// Access tokens are kept under the profile id in their own table, apart from the
+        /// sys_app_state rows (licence plan and settings) that the token migration must not touch.
+        /// </summary>
         public static class AppState
         {
-            public static string UpsertAccessToken() => "INSERT INTO sys_app_state (k, v, updated_at) VALUES (@id, @AccessToken, datetime('now')) ON CONFLICT(k) DO UPDATE SET v = excluded.v, updated_at = datetime('now');";
-            public static string SelectAccessToken() => "SELECT k AS id, v AS AccessToken FROM sys_app_state WHERE k = @id;";
-            public static string DeleteAll() => SqlScripts.DeleteAppState.Replace("@k", "@id");
-            public static string SelectAllProfiles() => "SELECT k AS id, v AS AccessToken FROM sys_app_state;";
+            public const string CreateTable = "CREATE TABLE IF NOT EXISTS sys_access_token (id TEXT PRIMARY KEY, AccessToken TEXT, updated_at TEXT);";
+            public static string UpsertAccessToken() => "INSERT INTO sys_access_token (id, AccessToken, updated_at) VALUES (@id, @AccessToken, datetime('now')) ON CONFLICT(id) DO UPDATE SET AccessToken = excluded.AccessToken, updated_at = datetime('now');";
+            public static string SelectAccessToken() => "SELECT id, AccessToken FROM sys_access_token WHERE id = @id;";
+            public static string DeleteAll() => "DELETE FROM sys_access_token WHERE id = @id;";
+            public static string SelectAllProfiles() => "SELECT id, AccessToken FROM sys_access_token;";
         }
     }
 

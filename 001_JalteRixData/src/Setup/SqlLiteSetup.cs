@@ -11,9 +11,7 @@ public class SqlLiteSetup
     {
         await repo.ExecuteAsync(AppSql.CreateAppTable);
 
-        // The settings table is dropped and recreated on every run, so stored settings never
-        // survive a restart.
-        await repo.ExecuteAsync(AppSql.DropAppPropertyTable);
+        // The settings table is created when missing, so stored settings survive a restart.
         await repo.ExecuteAsync(AppSql.CreateAppPropertyTable);
 
         await repo.ExecuteAsync(AppSql.CreateReminderTable);

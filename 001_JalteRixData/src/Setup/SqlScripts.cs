@@ -210,10 +210,12 @@ public static class SqlScripts
         ";
 
     /// <summary>
-    /// Deleting a role leaves its UserRoles and ConnectionRoles rows in place; there are no foreign
+    /// Deleting a role also deletes its UserRoles and ConnectionRoles rows; there are no foreign
     /// keys to cascade.
     /// </summary>
     public const string DeleteRole = @"
+            DELETE FROM UserRoles WHERE RoleId = @RoleId;
+            DELETE FROM ConnectionRoles WHERE RoleId = @RoleId;
             DELETE FROM Roles WHERE RoleId = @RoleId;
         ";
 
