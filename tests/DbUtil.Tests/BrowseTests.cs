@@ -20,7 +20,7 @@ public class BrowseTests(ApiFixture api)
 
     [Theory]
     [InlineData(2, "DBUTIL_TEST_PG", "s_orders", "public")]
-    [InlineData(3, "DBUTIL_TEST_MYSQL", "dbutil_test.s_orders", "dbutil_test")]
+    [InlineData(3, "DBUTIL_TEST_MYSQL", "s_orders", "dbutil_test")]
     public async Task Schema_lists_tables_columns_table_info_and_objects(int type, string server, string table, string schema)
     {
         string connString = ApiFixture.Server(server);
@@ -60,7 +60,7 @@ public class BrowseTests(ApiFixture api)
             var objects = ApiFixture.Json(await api.Admin.GetAsync($"{prefix}/schema-objects?schema={schema}"));
             Assert.Contains("s_orders", objects.GetProperty("tables").EnumerateArray().Select(t => t.GetString()));
 
-            Assert.Equal(HttpStatusCode.InternalServerError, (await api.Admin.GetAsync($"{prefix}/columns")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Admin.GetAsync($"{prefix}/columns")).StatusCode);
             var unknown = await api.Admin.GetAsync($"{prefix}/table-info?table=no_such_table");
             Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
             Assert.Contains("no_such_table", await unknown.Content.ReadAsStringAsync());
@@ -150,6 +150,8 @@ public class BrowseTests(ApiFixture api)
 
             var forbidden = await api.Admin.PostAsJsonAsync($"/v1/api/connections/{id}/mongo-query", new { database = "d", collection = "c", filter = "{\"$where\": \"sleep(1)\"}" });
             Assert.Equal(HttpStatusCode.BadRequest, forbidden.StatusCode);
+            var malformed = await api.Admin.PostAsJsonAsync($"/v1/api/connections/{id}/mongo-query", new { database = "d", collection = "c", filter = "{\"a\": " });
+            Assert.Equal(HttpStatusCode.BadRequest, malformed.StatusCode);
         }
         finally
         {

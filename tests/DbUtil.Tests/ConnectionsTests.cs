@@ -28,10 +28,11 @@ public class ConnectionsTests(ApiFixture api)
             Assert.Equal("crud", details.GetProperty("Name").GetString());
             Assert.False(details.TryGetProperty("ConnString", out _));
 
-            var update = new { name = "crud2", type = 2, connString = PgString, description = "d", timeoutSeconds = 20 };
+            var update = new { name = "crud2", type = 2, connString = PgString, connectionFields = "{\"host\":\"h\"}", description = "d", timeoutSeconds = 20 };
             Assert.Equal(HttpStatusCode.NoContent, (await api.Admin.PutAsJsonAsync($"/v1/api/connections/{id}", update)).StatusCode);
             var dup = await api.Admin.PostAsJsonAsync($"/v1/api/connections/{id}/duplicate", new { newName = "crud-copy" });
             copy = ApiFixture.Json(dup).GetProperty("connectionId").GetString();
+            Assert.Equal("{\"host\":\"h\"}", ApiFixture.Json(await api.Admin.GetAsync($"/v1/api/connections/{copy}/details")).GetProperty("ConnectionFields").GetString());
             Assert.Equal(HttpStatusCode.OK, (await api.Admin.PutAsJsonAsync($"/v1/api/connections/{copy}/credentials", new { connString = PgString + "2" })).StatusCode);
 
             var all = ApiFixture.Json(await api.Admin.GetAsync("/v1/api/connections")).EnumerateArray().ToList();

@@ -199,7 +199,7 @@ public static class InstanceKeys
     /// <summary>
     /// Creates <paramref name="filePath"/> and writes <paramref name="content"/>. On Windows
     /// the file gets an explicit, non-inherited ACL for SYSTEM, Administrators and the current
-    /// user; elsewhere it is made readable and writable by the owner only.
+    /// user; elsewhere it is created readable and writable by the owner only.
     /// </summary>
     private static void WriteRestrictedFile(string filePath, string content)
     {
@@ -223,10 +223,11 @@ public static class InstanceKeys
         }
         else
         {
-            // On non-Windows the file is first written with default permissions and only then
-            // narrowed to owner read and write.
-            File.WriteAllText(filePath, content);
-            File.SetUnixFileMode(filePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            // On non-Windows the file is created with owner read and write only, so it never
+            // exists with default permissions.
+            using var stream = new FileStream(filePath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+            using var writer = new StreamWriter(stream);
+            writer.Write(content);
         }
     }
 

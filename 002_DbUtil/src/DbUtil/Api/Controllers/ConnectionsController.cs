@@ -201,6 +201,7 @@ public class ConnectionsController : ControllerBase
             Name = request.NewName,
             Type = existing.Type,
             ConnString = existing.ConnString,
+            ConnectionFields = (await _connectionService.GetConnectionDetailsAsync(connectionId))?["ConnectionFields"]?.ToString(),
             Description = existing.Description + " (copy)",
             Environment = existing.Environment,
             FolderId = request.FolderId,
@@ -356,8 +357,8 @@ public class ConnectionsController : ControllerBase
         int safetyCount = 0;
 
         // The loop maps a folder only after its parent is mapped, so nested folders resolve over
-        // several passes; each pass that maps nothing ends the loop by creating the rest at top
-        // level, and the counter caps it at 1000 passes.
+        // several passes; a pass that maps nothing makes the folders whose parent is absent (or,
+        // in a cycle, one folder) top-level, and the counter caps it at 1000 passes.
         while (remaining.Count > 0 && safetyCount++ < 1000)
         {
             bool addedThisRound = false;
@@ -399,16 +400,12 @@ public class ConnectionsController : ControllerBase
             if (addedThisRound)
                 continue;
 
-            // Create any remaining folders with no resolvable parent (treat as top-level)
-            foreach (var f in remaining.ToList())
-            {
-                // Reached only when a pass maps nothing, which means the remaining entries point
-                // at parents that are absent or form a cycle; they are created without a parent
-                // and skip the duplicate check.
-                var newId = await _foldersService.CreateFolder(f.Name, null, f.SortOrder);
-                folderIdMap[f.FolderId] = newId;
-            }
-            remaining.Clear();
+            // Reached only when a pass maps nothing, which means the remaining entries point at
+            // parents that are absent or form a cycle. Those folders are treated as top-level and
+            // go through the next pass, with its duplicate check; their children follow them.
+            var orphans = remaining.Where(f => !remaining.Any(p => p.FolderId == f.ParentFolderId)).ToList();
+            foreach (var f in orphans.Count > 0 ? orphans : remaining.Take(1))
+                f.ParentFolderId = null;
         }
 
         // Import connections

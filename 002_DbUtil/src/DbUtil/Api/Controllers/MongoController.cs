@@ -99,7 +99,7 @@ namespace DbUtil.Api.Controllers
                         Filter = filter == StringTable.GetText174() ? null : System.Text.Json.JsonSerializer.Deserialize<object>(filter)
                     });
                 }
-                catch (InvalidOperationException ex)
+                catch (Exception ex) when (ex is InvalidOperationException or System.Text.Json.JsonException)
                 {
                     return BadRequest(new ErrorResponse(ex.Message));
                 }

@@ -92,11 +92,12 @@ public class SchemaController : ControllerBase
             if (conn == null)
                 return NotFound(new ErrorResponse("Connection not found."));
 
+            if (string.IsNullOrWhiteSpace(table))
+                return BadRequest(new ErrorResponse("Table name is required."));
+
             var connStr = conn.ConnString!;
 
-            // A null table query value is passed on with the null-forgiving operator, so Split
-            // throws and the request returns a 500. MongoDB falls to the default arm and gets an
-            // empty list.
+            // MongoDB falls to the default arm and gets an empty list.
             var columns = conn.Type switch
             {
                 Entities.enums.ConnectionType.Oracle     => await GetOracleColumns(connStr, table!),
@@ -127,6 +128,9 @@ public class SchemaController : ControllerBase
             var conn = await _connectionService.GetConnectionByIdAsync(connectionId);
             if (conn == null)
                 return NotFound(new ErrorResponse("Connection not found."));
+
+            if (string.IsNullOrWhiteSpace(table))
+                return BadRequest(new ErrorResponse("Table name is required."));
 
             var connStr = conn.ConnString!;
 
@@ -355,9 +359,8 @@ public class SchemaController : ControllerBase
     private async Task<List<ColumnInfo>> GetMySqlColumns(string connString, string table)
     {
         var parts = table.Split('.');
-        // Without a database prefix, db stays empty and the TABLE_SCHEMA filter compares against
-        // an empty literal.
-        var db    = parts.Length > 1 ? parts[0] : string.Empty;
+        // Without a database prefix the connection's current database is used.
+        var db    = parts.Length > 1 ? parts[0] : await CurrentMySqlDatabase(connString);
         var tbl   = parts.Length > 1 ? parts[1] : table;
         var sql   = $"SELECT COLUMN_NAME, COLUMN_TYPE, IS_NULLABLE, COLUMN_KEY FROM information_schema.columns WHERE TABLE_SCHEMA = '{MySqlLiteral(db)}' AND TABLE_NAME = '{MySqlLiteral(tbl)}' ORDER BY ORDINAL_POSITION";
 
@@ -372,6 +375,9 @@ public class SchemaController : ControllerBase
             Key      = r[3]?.ToString()
         }).ToList();
     }
+
+    private async Task<string> CurrentMySqlDatabase(string connString) =>
+        (await _mysql.ExecuteQueryAsync("SELECT DATABASE()", connString)).Rows[0][0]?.ToString() ?? string.Empty;
 
     private async Task<List<ColumnInfo>> GetMsSqlColumns(string connString, string table)
     {
@@ -443,17 +449,17 @@ public class SchemaController : ControllerBase
         var primaryKeys = pkDt.Rows.Cast<DataRow>().Select(r => r[0]?.ToString()!).ToList();
 
         // Foreign keys (from constraints table)
-        var fkSql = owner != null ? $@"SELECT ac.CONSTRAINT_NAME, accc.COLUMN_NAME, ac.R_CONSTRAINT_NAME, rcc.COLUMN_NAME AS REF_COL
+        var fkSql = owner != null ? $@"SELECT ac.CONSTRAINT_NAME, accc.COLUMN_NAME, rc.TABLE_NAME, rcc.COLUMN_NAME AS REF_COL
                                        FROM ALL_CONSTRAINTS ac
                                        JOIN ALL_CONS_COLUMNS accc ON ac.OWNER = accc.OWNER AND ac.CONSTRAINT_NAME = accc.CONSTRAINT_NAME
                                        JOIN ALL_CONSTRAINTS rc ON ac.R_OWNER = rc.OWNER AND ac.R_CONSTRAINT_NAME = rc.CONSTRAINT_NAME
-                                       JOIN ALL_CONS_COLUMNS rcc ON rc.OWNER = rcc.OWNER AND rc.CONSTRAINT_NAME = rcc.CONSTRAINT_NAME
+                                       JOIN ALL_CONS_COLUMNS rcc ON rc.OWNER = rcc.OWNER AND rc.CONSTRAINT_NAME = rcc.CONSTRAINT_NAME AND rcc.POSITION = accc.POSITION
                                        WHERE ac.OWNER = '{SqlLiteral(owner)}' AND ac.TABLE_NAME = '{SqlLiteral(tbl)}' AND ac.CONSTRAINT_TYPE = 'R'"
-                                    : $@"SELECT ac.CONSTRAINT_NAME, accc.COLUMN_NAME, ac.R_CONSTRAINT_NAME, rcc.COLUMN_NAME AS REF_COL
+                                    : $@"SELECT ac.CONSTRAINT_NAME, accc.COLUMN_NAME, rc.TABLE_NAME, rcc.COLUMN_NAME AS REF_COL
                                          FROM USER_CONSTRAINTS ac
                                          JOIN USER_CONS_COLUMNS accc ON ac.CONSTRAINT_NAME = accc.CONSTRAINT_NAME
                                          JOIN USER_CONSTRAINTS rc ON ac.R_CONSTRAINT_NAME = rc.CONSTRAINT_NAME
-                                         JOIN USER_CONS_COLUMNS rcc ON rc.CONSTRAINT_NAME = rcc.CONSTRAINT_NAME
+                                         JOIN USER_CONS_COLUMNS rcc ON rc.CONSTRAINT_NAME = rcc.CONSTRAINT_NAME AND rcc.POSITION = accc.POSITION
                                          WHERE ac.TABLE_NAME = '{SqlLiteral(tbl)}' AND ac.CONSTRAINT_TYPE = 'R'";
         var fkDt = await _oracle.ExecuteQueryAsync(fkSql, connString);
         var foreignKeys = fkDt.Rows.Cast<DataRow>().Select(r => new ForeignKeyInfo
@@ -508,9 +514,9 @@ public class SchemaController : ControllerBase
             Definition = r[2]?.ToString()
         }).ToList();
 
-        // These are constraint names, not column names, unlike the Oracle path, which returns the
-        // key's columns.
-        var primaryKeys = constraints.Where(c => c.Type == "PRIMARY KEY").Select(c => c.Name!).ToList();
+        // The primary key's columns in key order, as on the Oracle path.
+        var pkDt = await _pg.ExecuteQueryAsync($@"SELECT kcu.column_name FROM information_schema.table_constraints tc JOIN information_schema.key_column_usage kcu ON kcu.constraint_schema = tc.constraint_schema AND kcu.constraint_name = tc.constraint_name WHERE tc.table_schema = '{SqlLiteral(schema)}' AND tc.table_name = '{SqlLiteral(tbl)}' AND tc.constraint_type = 'PRIMARY KEY' ORDER BY kcu.ordinal_position", connString);
+        var primaryKeys = pkDt.Rows.Cast<DataRow>().Select(r => r[0]?.ToString()!).ToList();
         // PostgreSQL foreign keys carry only the name and the text from pg_get_constraintdef;
         // Column and RefTable are left unset.
         var foreignKeys = constraints.Where(c => c.Type == "FOREIGN KEY").Select(c => new ForeignKeyInfo { Name = c.Name, Definition = c.Definition }).ToList();
@@ -533,7 +539,7 @@ public class SchemaController : ControllerBase
     private async Task<TableInfoResponse> GetMySqlTableInfo(string connString, string table)
     {
         var parts   = table.Split('.');
-        var db      = parts.Length > 1 ? parts[0] : string.Empty;
+        var db      = parts.Length > 1 ? parts[0] : await CurrentMySqlDatabase(connString);
         var tbl     = parts.Length > 1 ? parts[1] : table;
 
         var columns = await GetMySqlColumns(connString, table);
@@ -573,9 +579,9 @@ public class SchemaController : ControllerBase
             RefColumn = r[3]?.ToString()
         }).ToList();
 
-        // This yields the constraint name, which in MySQL is typically PRIMARY, not the key's
-        // column names.
-        var primaryKeys = constraints.Where(c => c.Type == "PRIMARY KEY").Select(c => c.Name!).ToList();
+        // The primary key's columns in key order.
+        var pkDt = await _mysql.ExecuteQueryAsync($"SELECT COLUMN_NAME FROM information_schema.KEY_COLUMN_USAGE WHERE {whereClause} AND CONSTRAINT_NAME = 'PRIMARY' ORDER BY ORDINAL_POSITION", connString);
+        var primaryKeys = pkDt.Rows.Cast<DataRow>().Select(r => r[0]?.ToString()!).ToList();
 
         return new TableInfoResponse
         {
