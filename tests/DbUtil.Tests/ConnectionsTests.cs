@@ -73,6 +73,26 @@ public class ConnectionsTests(ApiFixture api)
     }
 
     [Fact]
+    public async Task Legacy_sql_server_strings_get_their_connection_fields()
+    {
+        string id = api.CreateConnection("legacy-mssql", 0, "Data Source=srv;Initial Catalog=db1;User ID=u1;Password=p");
+        try
+        {
+            var services = api.Factory.Services;
+            await new ConnectionsSetupData(services.GetRequiredService<ISqliteData>(), services.GetRequiredService<IEncryptionService>()).EncryptAndUpdateConnectionStrings();
+            var details = ApiFixture.Json(await api.Admin.GetAsync($"/v1/api/connections/{id}/details"));
+            var fields = JsonDocument.Parse(details.GetProperty("ConnectionFields").GetString()!).RootElement;
+            Assert.Equal("db1", fields.GetProperty("database").GetString());
+            Assert.Equal("u1", fields.GetProperty("username").GetString());
+            Assert.False(fields.TryGetProperty("serviceName", out _));
+        }
+        finally
+        {
+            api.DeleteConnection(id);
+        }
+    }
+
+    [Fact]
     public async Task Saved_connections_are_limited_to_the_trial_limit()
     {
         int existing = ApiFixture.Json(await api.Admin.GetAsync("/v1/api/connections")).GetArrayLength();
