@@ -58,7 +58,7 @@ public class MsSqlData : IMsSqlData
         await using var reader = await command.ExecuteReaderAsync();
         for (int column = 0; column < reader.FieldCount; column++)
         {
-            table.Columns.Add(table.Columns.Contains(reader.GetName(column)) ? $"{reader.GetName(column)}_{column}" : reader.GetName(column));
+            table.Columns.AddUnique(reader.GetName(column), column);
         }
 
         int rowCount = 0;

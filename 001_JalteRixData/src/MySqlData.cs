@@ -113,7 +113,7 @@ namespace JalteRix.Data
 
             // Columns are added by name; a name already taken gets its position appended.
             for (var i = 0; i < reader.FieldCount; i++)
-                dataTable.Columns.Add(dataTable.Columns.Contains(reader.GetName(i)) ? $"{reader.GetName(i)}_{i}" : reader.GetName(i));
+                dataTable.Columns.AddUnique(reader.GetName(i), i);
 
             var count = 0;
             while (await reader.ReadAsync(cancellationToken) && count < maxRows)

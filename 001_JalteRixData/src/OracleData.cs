@@ -65,7 +65,7 @@ namespace JalteRix.Data
             await using (reader)
             {
                 for (int i = 0; i < reader.FieldCount; i++)
-                    dt.Columns.Add(dt.Columns.Contains(reader.GetName(i)) ? $"{reader.GetName(i)}_{i}" : reader.GetName(i));
+                    dt.Columns.AddUnique(reader.GetName(i), i);
 
                 int rowCount = 0;
 

@@ -53,7 +53,7 @@ namespace JalteRix.Data
             await using var reader = await cmd.ExecuteReaderAsync(ct);
 
             for (var i = 0; i < reader.FieldCount; i++)
-                DataTable1.Columns.Add(DataTable1.Columns.Contains(reader.GetName(i)) ? $"{reader.GetName(i)}_{i}" : reader.GetName(i));
+                DataTable1.Columns.AddUnique(reader.GetName(i), i);
 
             for (var rc = 0; await reader.ReadAsync(ct) && rc < MaxRows; rc++)
             {
