@@ -542,7 +542,8 @@ public class SchemaController : ControllerBase
         var db      = parts.Length > 1 ? parts[0] : await CurrentMySqlDatabase(connString);
         var tbl     = parts.Length > 1 ? parts[1] : table;
 
-        var columns = await GetMySqlColumns(connString, table);
+        // The resolved database is passed on, so the columns loader does not look it up again.
+        var columns = await GetMySqlColumns(connString, $"{db}.{tbl}");
 
         // Row count
         var tableRef = db.Length > 0 ? $"`{MySqlIdentifier(db)}`.`{MySqlIdentifier(tbl)}`" : $"`{MySqlIdentifier(tbl)}`";
