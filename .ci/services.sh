@@ -4,17 +4,20 @@
 # connection strings that the tests read.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
+# a download that fails once (package mirror, NuGet) is tried once more
+twice() { "$@" || { sleep 5; "$@"; }; }
 need=()
-command -v pg_ctlcluster >/dev/null || need+=(postgresql)
+# the server itself: a PostgreSQL client alone brings /usr/lib/postgresql/N but no bin/postgres
+compgen -G '/usr/lib/postgresql/*/bin/postgres' >/dev/null || need+=(postgresql)
 command -v mariadbd >/dev/null || need+=(mariadb-server)
 command -v redis-server >/dev/null || need+=(redis-server)
 if [ ${#need[@]} -gt 0 ]; then
-   apt-get update -qq >&2
-   apt-get install -y -qq "${need[@]}" >&2
+   twice apt-get update -qq --allow-releaseinfo-change >&2
+   twice apt-get install -y -qq "${need[@]}" >&2
 fi
 
 # PostgreSQL
-PGV=$(ls /usr/lib/postgresql | sort -n | tail -1)
+PGV=$(ls /usr/lib/postgresql/*/bin/postgres | sort -V | tail -1 | cut -d/ -f5)
 pg_lsclusters -h | awk '{print $1" "$2}' | grep -qx "$PGV main" || pg_createcluster "$PGV" main >&2
 pg_ctlcluster "$PGV" main start >&2 2>/dev/null || true
 for i in $(seq 30); do su postgres -c "pg_isready -q -h 127.0.0.1" && break; sleep 1; done
@@ -42,7 +45,7 @@ redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --p
 mongo_up() { (exec 3<>/dev/tcp/127.0.0.1/27017) 2>/dev/null; }
 if ! mongo_up; then
    stub="$(dirname "$0")/../stubs/MongoStub"
-   dotnet build "$stub" -nologo -v q -c Release >&2
+   twice dotnet build "$stub" -nologo -v q -c Release >&2
    (setsid dotnet "$stub/bin/Release/net10.0/MongoStub.dll" 27017 >/dev/null 2>&1 &)
    for i in $(seq 30); do mongo_up && break; sleep 1; done
 fi
