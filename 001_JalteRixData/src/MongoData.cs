@@ -57,7 +57,7 @@ public class MongoData : IMongoData
             {
                 return new MongoClient(connString);
             }
-            // מזהה שגיאות רשת נפוצות (DNS/WAN) ור דוחק עם Back-off
+            // Common network errors (DNS/WAN) are tried again with a growing back-off
             catch (Exception ex) when (attempt < maxTry && IsTransient(ex))
             {
                 // Waits 2 s after the first failure and 4 s after the second, blocking the calling
@@ -118,7 +118,7 @@ public class MongoData : IMongoData
 
         var options = new FindOptions<BsonDocument>
         {
-            BatchSize = Math.Min(maxRows, 500)   // <= 500; האיטרציה עדיין נחתכת ב-maxRows
+            BatchSize = Math.Min(maxRows, 500)   // <= 500; the loop still stops at maxRows
         };
 
         using var cursor = await coll.FindAsync(filter, options, ct);

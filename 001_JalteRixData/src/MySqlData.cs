@@ -38,7 +38,7 @@ namespace JalteRix.Data
             var effectiveQuery = query;
             var db = connection;
 
-            // Префикс "USE db; ..." извлекается и переносится в строку подключения.
+            // A leading "USE db; ..." is taken off the query and moved into the connection string.
             var useMatch = Regex.Match(query.Trim(), @"^USE\s+(\[?[\w$]+\]?)\s*;?", RegexOptions.IgnoreCase);
             if (useMatch.Success)
             {

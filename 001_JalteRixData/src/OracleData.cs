@@ -18,14 +18,14 @@ namespace JalteRix.Data
 
         public async Task<DataTable> ExecuteQueryAsync(string sqlQuery, string connectionString, CancellationToken cancellationToken = default)
         {
-            // 레이지 래퍼를 사용하여 ConcurrentDictionary GetOrAdd 시 Race Condition 방지 및 중복 호출 제거
+            // The Lazy wrapper keeps concurrent GetOrAdd calls from racing, so each pool is warmed up once
             var lazyTask = _warmedUpPools.GetOrAdd(connectionString, cs => new Lazy<Task>(() => WarmUpConnectionPoolAsync(cs), LazyThreadSafetyMode.ExecutionAndPublication));
             await lazyTask.Value;
 
             return await GetToDataTableAsync(connectionString, sqlQuery, _queryTimeoutMs, cancellationToken);
         }
 
-        // 서버 시작 시 커넥션 안의 강제로 깨우기
+        // Opens one connection to wake the pool before the first query
         private static async Task WarmUpConnectionPoolAsync(string connectionString)
         {
             try
@@ -35,7 +35,7 @@ namespace JalteRix.Data
             }
             catch
             {
-                // 워밍업 중 발생하는 오류는 무시 (로깅 필요 시 추가)
+                // Errors while warming up are ignored (add logging here if needed)
             }
         }
 
@@ -49,7 +49,7 @@ namespace JalteRix.Data
             await using var cmd = new OracleCommand(sqlQuery, conn);
             // CommandTimeout is in whole seconds.
             cmd.CommandTimeout = (queryTimeoutMs + 999) / 1000;
-            // LONG / LONG RAW 컬럼 데이터를 전부 가져오도록 설정
+            // Fetches the whole value of LONG / LONG RAW columns
             cmd.InitialLONGFetchSize = -1;
 
             OracleDataReader reader;
@@ -57,7 +57,7 @@ namespace JalteRix.Data
             {
                 reader = await cmd.ExecuteReaderAsync(cancellationToken);
             }
-            catch (OracleException ex) when (ex.Number == 50071 || ex.Message.Contains("NJS-510")) // 타임아웃 에러 코드
+            catch (OracleException ex) when (ex.Number == 50071 || ex.Message.Contains("NJS-510")) // timeout error codes
             {
                 throw new InvalidOperationException($"쿼리 실행 시간 초과 ({queryTimeoutMs}ms). 원인: {ex.Message}");
             }
@@ -80,7 +80,7 @@ namespace JalteRix.Data
                         {
                             try
                             {
-                                // 1순위: 일반적인 타입 변환 시도
+                                // First: the ordinary .NET value
                                 var val = reader.GetValue(i);
                                 if (val is byte[] bytes)
                                     row[i] = BitConverter.ToString(bytes).Replace("-", " ");
@@ -89,16 +89,16 @@ namespace JalteRix.Data
                             }
                             catch
                             {
-                                // 2순위(Fallback): 특수 타입(LOB, ROWID 등) 문자열 강제 변환
+                                // Second (fallback): special types (LOB, ROWID, ...) as their string form
                                 try
                                 {
-                                    // Oracle.ManagedDataAccess는 GetOracleValue()로 원본 Oracle 타입(OracleClob 등) 획득 가능
+                                    // Oracle.ManagedDataAccess gives the native Oracle type (OracleClob, ...) through GetOracleValue()
                                     var oracleVal = reader.GetOracleValue(i);
                                     row[i] = oracleVal?.ToString() ?? "[NULL]";
                                 }
                                 catch
                                 {
-                                    // 3순위: 철저한 사후 방어 (최후의 수단)
+                                    // Third: the last resort
                                     try
                                     {
                                         row[i] = reader.GetString(i);
@@ -123,7 +123,7 @@ namespace JalteRix.Data
             Regex.IsMatch(connString, @"(^|;)\s*Data Source\s*=\s*(\(DESCRIPTION|[^;]*/)", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// SELECT 쿼리이며 DROP, ALTER, DELETE, INSERT, UPDATE, TRUNCATE 를 포함하지 않는지 여부
+        /// Whether the query is a SELECT (or WITH) that contains no DROP, ALTER, DELETE, INSERT, UPDATE or TRUNCATE.
         /// </summary>
         public static bool IsSafeQuery(string query)
         {

@@ -6,17 +6,17 @@ using Npgsql;
 
 namespace JalteRix.Data
 {
-    /// <summary>JalteRix 資料庫操作類別 (PostgreSQL 版) - 實作 IPostGreSqlData</summary>
+    /// <summary>JalteRix data access for PostgreSQL; implements IPostGreSqlData.</summary>
     public class PostGreSqlData : IPostGreSqlData
     {
         private readonly int _queryTimeout;
         private readonly int _maxRows;
 
-        // 快取:原始連線字串 -> Normalize 後的 dsn。
-        // 同 dsn 只算一次字串處理,之後直接查快取。
+        // Cache: original connection string -> normalized dsn.
+        // Each string is normalized once; later calls read the cache.
         private readonly ConcurrentDictionary<string, string> _normalizeCache = new(StringComparer.Ordinal);
 
-        //並發查詢 (Single-Flight)
+        // Concurrent queries share one opening attempt per dsn (single flight)
         private readonly ConcurrentDictionary<string, Lazy<Task>> _singleFlight = new();
 
         public PostGreSqlData(IConfiguration configuration)
@@ -67,7 +67,7 @@ namespace JalteRix.Data
 
         private static string Normalize(string dsn)
         {
-            // 若沒有 CharacterSet 則補上
+            // Adds the client encoding when the string names none
             if (!dsn.Contains(k.CharsetKey, StringComparison.OrdinalIgnoreCase))
                 dsn = dsn.TrimEnd(';') + k.DbChsetVal;
 

@@ -2,7 +2,7 @@ namespace JalteRix.Data.Setup;
 
 public static class SqlScripts
 {
-    /// <summary>核心 Connections 表</summary>
+    /// <summary>The core Connections table.</summary>
     public const string CreateConnectionsTable = @"
             CREATE TABLE IF NOT EXISTS Connections (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
