@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using DbUtil.Entities;
 using DbUtil.Entities.enums;
-using JalteRix.Data.Constants;
 using JalteRix.Data.Stores.ConnectionsSetup;
 
 namespace JalteRix.Data;
@@ -303,10 +302,8 @@ public class ConnectionsSetupData(ISqliteData sqlite, IEncryptionService encrypt
         }
     }
 
-    public Task EnsureSetupTablesAsync() => _sqlite.EnsureDatabaseAsync();
-
     /// <summary>Start-up step: the setup tables exist before connections are read.</summary>
-    public Task EnsureApplicantLookupsAsync() => EnsureSetupTablesAsync();
+    public Task EnsureSetupTablesAsync() => _sqlite.EnsureDatabaseAsync();
 
     public async Task<ConnectionRecord?> GetByNameAsync(string name)
     {

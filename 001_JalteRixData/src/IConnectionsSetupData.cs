@@ -5,7 +5,6 @@ namespace JalteRix.Data;
 public interface IConnectionsSetupData
 {
     Task EnsureSetupTablesAsync();
-    Task EnsureApplicantLookupsAsync();
     Task<SetupMetaData?> GetSetupMetaDataAsync();
     /// <summary>
     /// Returns the new connection id.

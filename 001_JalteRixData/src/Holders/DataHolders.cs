@@ -93,10 +93,6 @@ namespace JalteRix.Data
     }
 }
 
-namespace JalteRix.Data.Constants
-{
-}
-
 namespace JalteRix.Data.Stores.ConnectionsSetup
 {
     /// <summary>Connections SQL for ConnectionsSetupData; SqlScripts holds most statements.</summary>

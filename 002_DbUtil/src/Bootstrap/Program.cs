@@ -110,15 +110,15 @@ public class Program
    }
 
    /// <summary>
-   /// Ensures lookup records and the default admin user exist.
+   /// Ensures the setup tables and the default admin user exist.
    /// </summary>
    internal static async Task CheckConnectionsAsync( WebApplication app )
    {
       using IServiceScope scope = app.Services.CreateScope();
       IConnectionsSetupData connectionsSetupData = scope.ServiceProvider.GetRequiredService<IConnectionsSetupData>();
 
-      // Ensure applicant type lookup records exist
-      await connectionsSetupData.EnsureApplicantLookupsAsync();
+      // The setup tables exist before the admin is seeded
+      await connectionsSetupData.EnsureSetupTablesAsync();
 
       IAppStateData appStateData = scope.ServiceProvider.GetRequiredService<IAppStateData>();
       int createdCount = await appStateData.EnsureDefaultAdminUserAsync();
