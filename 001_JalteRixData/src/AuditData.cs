@@ -8,16 +8,16 @@ namespace JalteRix.Data;
 /// </summary>
 public class AuditData : IAuditData
 {
-    private readonly string _dbFile;
-    private readonly string _dbPath;
+    private readonly string _databasePath;
+    private readonly string _connectionString;
     private readonly Exception? _startupException;
 
-    public AuditData(string connectionString)
+    public AuditData(string databasePath)
     {
-        _dbFile = connectionString;
-        // _dbPath is the full connection string built from prefix, folder and name. _dbFile keeps
-        // the raw name for the access probe.
-        _dbPath = $"{AppConstants.ConnectionPrefix}{AppConstants.JalteRixDataFolder}{connectionString}";
+        _databasePath = databasePath;
+        // _connectionString is built from prefix, folder and path. _databasePath keeps the raw
+        // path for the access probe.
+        _connectionString = $"{AppConstants.ConnectionPrefix}{AppConstants.JalteRixDataFolder}{databasePath}";
         try
         {
             EnsureTable();
@@ -34,7 +34,7 @@ public class AuditData : IAuditData
 
     private void EnsureTable()
     {
-        using var conn = new SqliteConnection(_dbPath);
+        using var conn = new SqliteConnection(_connectionString);
         conn.Open();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = AppConstants.SqlCreateAuditTable;
@@ -45,7 +45,7 @@ public class AuditData : IAuditData
     {
         // Each call opens and disposes its own connection, so no connection is shared between
         // calls.
-        await using var conn = new SqliteConnection(_dbPath);
+        await using var conn = new SqliteConnection(_connectionString);
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = AppConstants.SqlInsertAudit;
@@ -72,7 +72,7 @@ public class AuditData : IAuditData
         string?  toUtc,
         string?  search       = null)
     {
-        await using var conn = new SqliteConnection(_dbPath);
+        await using var conn = new SqliteConnection(_connectionString);
         await conn.OpenAsync();
         await using var cmd  = conn.CreateCommand();
         // BuildWhere adds its parameters to this same command, so it must run on the command that
@@ -94,7 +94,7 @@ public class AuditData : IAuditData
         int      offset,
         string?  search       = null)
     {
-        await using var conn = new SqliteConnection(_dbPath);
+        await using var conn = new SqliteConnection(_connectionString);
         await conn.OpenAsync();
         await using var cmd  = conn.CreateCommand();
 
@@ -164,5 +164,5 @@ public class AuditData : IAuditData
     }
 
     public Task<DbAccessStatus> LoggingDbIsAvailableAsync() =>
-        DbAccessProbe.ProbeAsync(_dbFile);
+        DbAccessProbe.ProbeAsync(_databasePath);
 }

@@ -15,15 +15,15 @@ public class FoldersData : IFoldersData
         this.sqliteData = sqliteData;
     }
 
-    public async Task<string> CreateAsync(string libraryId, string? parentFolderId, int order)
+    public async Task<string> CreateAsync(string name, string? parentFolderId, int sortOrder)
     {
         string folderId = Guid.NewGuid().ToString();
         Dictionary<string, object?> parameters = new()
         {
             ["FolderId"] = folderId,
-            ["Name"] = libraryId,
+            ["Name"] = name,
             ["ParentFolderId"] = parentFolderId,
-            ["SortOrder"] = order,
+            ["SortOrder"] = sortOrder,
         };
         // The id is generated here rather than by SQLite, so the caller gets it back without a
         // second query.
@@ -31,14 +31,14 @@ public class FoldersData : IFoldersData
         return folderId;
     }
 
-    public async Task UpdateAsync(string folderId, string libraryId, string? parentFolderId, int order)
+    public async Task UpdateAsync(string folderId, string name, string? parentFolderId, int sortOrder)
     {
         Dictionary<string, object?> parameters = new()
         {
             ["FolderId"] = folderId,
-            ["Name"] = libraryId,
+            ["Name"] = name,
             ["ParentFolderId"] = parentFolderId,
-            ["SortOrder"] = order,
+            ["SortOrder"] = sortOrder,
         };
         // An unknown folderId matches no row and passes without an error.
         await sqliteData.ExecuteAsync(SqlScripts.UpdateFolder, parameters);
@@ -78,11 +78,11 @@ public class FoldersData : IFoldersData
     /// <summary>
     /// Moves the connection into the folder; a null folderId moves it to the top level.
     /// </summary>
-    public Task MoveAsync(string sourceFolderId, string? folderId) =>
-        sqliteData.ExecuteAsync(SqlScripts.UpdateConnectionFolder, new Dictionary<string, object?> { ["ConnectionId"] = sourceFolderId, ["FolderId"] = folderId });
+    public Task MoveAsync(string connectionId, string? folderId) =>
+        sqliteData.ExecuteAsync(SqlScripts.UpdateConnectionFolder, new Dictionary<string, object?> { ["ConnectionId"] = connectionId, ["FolderId"] = folderId });
 
     /// <summary>
-    /// The order is passed as a string here, unlike the int taken by AddFolder and UpdateFolder.
+    /// The order is passed as a string here, unlike the int taken by CreateAsync and UpdateAsync.
     /// </summary>
     public async Task UpdateFolderOrder(string sortOrder, string folderId)
     {

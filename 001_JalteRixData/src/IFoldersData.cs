@@ -9,5 +9,5 @@ public interface IFoldersData
     /// <summary>
     /// Passing a null folderId moves to the top level.
     /// </summary>
-    Task MoveAsync(string sourceFolderId, string? folderId);
+    Task MoveAsync(string connectionId, string? folderId);
 }

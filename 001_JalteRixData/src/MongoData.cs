@@ -21,10 +21,6 @@ public class MongoData : IMongoData
         rowLimit = config.GetValue<int>(a.cj.akd(), 100);
     }
 
-
-    #region zlo
-
-
     public async Task<DataTable> GetStructureAsync(string database, string collection, string? whereJson, string connString, CancellationToken ct = default)
     {
         // The client is cached per connection string and is never removed, even when the ping
@@ -44,8 +40,7 @@ public class MongoData : IMongoData
             : FilterDefinition<BsonDocument>.Empty;
 
         // Uses the configured rowLimit, not a limit passed by the caller.
-        var dt = await ReadTableAsync(filter, client, database, collection, rowLimit, ct).ConfigureAwait(false);
-        return dt;
+        return await ReadTableAsync(filter, client, database, collection, rowLimit, ct).ConfigureAwait(false);
     }
 
     static MongoClient CreateClient(string connString, int maxTry = 3)
@@ -208,6 +203,4 @@ public class MongoData : IMongoData
         }
         return results;
     }
-
-    #endregion
 }

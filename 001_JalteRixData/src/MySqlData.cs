@@ -20,7 +20,7 @@ namespace JalteRix.Data
         /// callers share a single opening attempt. A faulted attempt is removed, so the next call
         /// for that key opens again.
         /// </summary>
-        private readonly ConcurrentDictionary<string, Lazy<Task>> _sessionInits = new();
+        private readonly ConcurrentDictionary<string, Lazy<Task>> _connectionChecks = new();
         /// <summary>
         /// Keyed by the string after any USE rewrite, so each target database gets its own entry.
         /// </summary>
@@ -33,10 +33,10 @@ namespace JalteRix.Data
         }
 
         public async Task<DataTable> ExecuteQueryAsync(string query,
-            string connection, CancellationToken cancellationToken = default)
+            string connString, CancellationToken cancellationToken = default)
         {
             var effectiveQuery = query;
-            var db = connection;
+            var connectionString = connString;
 
             // A leading "USE db; ..." is taken off the query and moved into the connection string.
             var useMatch = Regex.Match(query.Trim(), @"^USE\s+(\[?[\w$]+\]?)\s*;?", RegexOptions.IgnoreCase);
@@ -47,19 +47,19 @@ namespace JalteRix.Data
                 // brackets, if present, stay in dbName.
                 effectiveQuery = query.Trim()[useMatch.Length..].Trim();
 
-                if (db.Contains("database=", StringComparison.OrdinalIgnoreCase))
-                    db = Regex.Replace(db, @"(database\s*=\s*)[^;]+", "database=" + dbName, RegexOptions.IgnoreCase);
+                if (connectionString.Contains("database=", StringComparison.OrdinalIgnoreCase))
+                    connectionString = Regex.Replace(connectionString, @"(database\s*=\s*)[^;]+", "database=" + dbName, RegexOptions.IgnoreCase);
                 else
-                    db = db.TrimEnd(';') + ";Database=" + dbName;
+                    connectionString = connectionString.TrimEnd(';') + ";Database=" + dbName;
             }
 
             // Normalization runs after the USE rewrite so the database override is part of the
             // cache key.
-            var effective = _toConnectionStringCache.GetOrAdd(db, ToConnectionString);
-            var initTask = _sessionInits.GetOrAdd(effective,
-                key => new Lazy<Task>(() => ApplySessionSettingsAsync(key), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
-            try { await initTask; }
-            catch { _sessionInits.TryRemove(effective, out _); throw; }
+            var effective = _toConnectionStringCache.GetOrAdd(connectionString, ToConnectionString);
+            var connectionCheck = _connectionChecks.GetOrAdd(effective,
+                key => new Lazy<Task>(() => OpenConnectionAsync(key), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+            try { await connectionCheck; }
+            catch { _connectionChecks.TryRemove(effective, out _); throw; }
 
             return await ExecuteReaderAsync(effectiveQuery, effective, _maxRows, _queryTimeoutSeconds, cancellationToken);
         }
@@ -94,7 +94,7 @@ namespace JalteRix.Data
             return new MySqlConnectionStringBuilder { Server = host, Port = (uint)port, Database = database, UserID = user, Password = password }.ConnectionString + ";";
         }
 
-        private static async Task ApplySessionSettingsAsync(string connectionString)
+        private static async Task OpenConnectionAsync(string connectionString)
         {
             await using var connection = new MySqlConnection(connectionString);
             await connection.OpenAsync();

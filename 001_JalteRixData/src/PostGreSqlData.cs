@@ -29,21 +29,21 @@ namespace JalteRix.Data
         {
             var dsn = _normalizeCache.GetOrAdd(connectionString, Normalize);
 
-            Lazy<Task> lazy = _singleFlight.GetOrAdd(dsn, static x => new Lazy<Task>(() => Init_Sync(x), LazyThreadSafetyMode.ExecutionAndPublication));
+            Lazy<Task> lazy = _singleFlight.GetOrAdd(dsn, static x => new Lazy<Task>(() => OpenConnectionAsync(x), LazyThreadSafetyMode.ExecutionAndPublication));
             try { await lazy.Value; }
             catch { _singleFlight.TryRemove(dsn, out _); throw; }
             return await QueryRows(sql, dsn, _maxRows, _queryTimeout, ct);
         }
 
-        private static async Task Init_Sync(string dsn)
+        private static async Task OpenConnectionAsync(string dsn)
         {
             await using var conn = new NpgsqlConnection(dsn);
             await conn.OpenAsync();
         }
 
-        private static async Task<DataTable> QueryRows(string sql, string connectionString, int MaxRows, int timeoutSeconds, CancellationToken ct = default)
+        private static async Task<DataTable> QueryRows(string sql, string connectionString, int maxRows, int timeoutSeconds, CancellationToken ct = default)
         {
-            var DataTable1 = new DataTable();
+            var table = new DataTable();
             await using var conn = new NpgsqlConnection(connectionString);
             await conn.OpenAsync(ct);
             await using var tx = await conn.BeginTransactionAsync(ct);
@@ -53,16 +53,16 @@ namespace JalteRix.Data
             await using var reader = await cmd.ExecuteReaderAsync(ct);
 
             for (var i = 0; i < reader.FieldCount; i++)
-                DataTable1.Columns.AddUnique(reader.GetName(i), i);
+                table.Columns.AddUnique(reader.GetName(i), i);
 
-            for (var rc = 0; await reader.ReadAsync(ct) && rc < MaxRows; rc++)
+            for (var rc = 0; await reader.ReadAsync(ct) && rc < maxRows; rc++)
             {
-                var row = DataTable1.NewRow();
+                var row = table.NewRow();
                 for (var i = 0; i < reader.FieldCount; i++)
                     row[i] = reader.IsDBNull(i) ? DBNull.Value : reader[i];
-                DataTable1.Rows.Add(row);
+                table.Rows.Add(row);
             }
-            return DataTable1;
+            return table;
         }
 
         private static string Normalize(string dsn)

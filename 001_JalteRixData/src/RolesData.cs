@@ -30,10 +30,10 @@ namespace JalteRix.Data
 			// No parameters are needed for the full list, so null is passed.
 			return await _dbUtil.QueryAsync(SQLiteDBString.SelectRolesAll, null);
 		}
-		public async Task<List<Dictionary<string, object>>> SelectAsync(string sGUID)
+		public async Task<List<Dictionary<string, object>>> SelectAsync(string sRoleId)
         {
             Dictionary<string, object> oDictionary = new Dictionary<string, object>() {
-            {"@RoleId",sGUID}};
+            {"@RoleId",sRoleId}};
             return await _dbUtil.QueryAsync(SQLiteDBString.SelectRoles, oDictionary);
         }
         /// <summary>

@@ -16,8 +16,7 @@ public class UsersData(ISqliteData dataCore) : IUsersData
     {
         // The id is generated here rather than by the database, so it can be returned without
         // reading the row back. ToString gives the 36-character hyphenated form.
-        Guid newId = Guid.NewGuid();
-        string userId = newId.ToString();
+        string userId = Guid.NewGuid().ToString();
 
         Dictionary<string, object?> parameters = new()
         {
