@@ -71,7 +71,7 @@ public class Program
       WebApplication app = builder.Build();
 
       // Log startup diagnostics
-      app.Logger.LogInformation( "DbUtil API v{Version}. DB: {DataType}/{Role}. Content root: {Root}. Urls: {Urls}",
+      app.Logger.LogInformation( "DbUtil API v{Version}. DB: {ControlDb}/{AuditDb}. Content root: {LogDirectory}. Urls: {Urls}",
          typeof( Program ).Assembly.GetName().Version?.ToString( 3 ),
          ApplicationSetup.SqliteDbPath,
          ApplicationSetup.AuditDbPath,
@@ -126,7 +126,7 @@ public class Program
       // A count of zero means an admin user already existed and nothing was created.
       if ( createdCount > 0 )
       {
-         app.Logger.LogWarning( "Created default admin user.  *** Make sure to change the default admin password immediately! **", createdCount );
+         app.Logger.LogWarning( "Created default admin user.  *** Make sure to change the default admin password immediately! **" );
       }
    }
 

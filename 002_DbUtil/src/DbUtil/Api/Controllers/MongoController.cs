@@ -46,7 +46,7 @@ namespace DbUtil.Api.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new ErrorResponse($"{StringTable.GetText194()}{ex.Message}"));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse($"{StringTable.GetText194()}{ex.Message}"));
             }
         }
 
@@ -69,7 +69,7 @@ namespace DbUtil.Api.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new ErrorResponse($"{StringTable.GetText193()}{ex.Message}"));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse($"{StringTable.GetText193()}{ex.Message}"));
             }
         }
 
@@ -114,7 +114,7 @@ namespace DbUtil.Api.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new ErrorResponse($"Query failed: {ex.Message}"));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse($"Query failed: {ex.Message}"));
             }
         }
     }

@@ -23,9 +23,9 @@ namespace DbUtil.Api.Controllers
         [HttpPost("{connectionId}/validate")]
         public async Task<IActionResult> ValidateQuery(string connectionId, [FromBody] QueryRequest request)
         {
-            var userName = User.FindFirst(StringTable.GetText71())?.Value;
+            var userId = User.FindFirst(StringTable.GetText71())?.Value;
             var isAdmin = User.FindFirst(StringTable.GetText92())?.Value == StringTable.GetText93();
-            var result = await _queryService.Validate(connectionId, userName, isAdmin, request);
+            var result = await _queryService.Validate(connectionId, userId, isAdmin, request);
             return Ok(result);
         }
 
@@ -36,11 +36,11 @@ namespace DbUtil.Api.Controllers
         {
             try
             {
-                var userName = User.FindFirst(StringTable.GetText71())?.Value;
+                var userId = User.FindFirst(StringTable.GetText71())?.Value;
                 var isAdmin = User.FindFirst(StringTable.GetText92())?.Value == StringTable.GetText93();
-                var user = User.FindFirst(StringTable.GetText94())?.Value ?? StringTable.GetText121();
+                var userEmail = User.FindFirst(StringTable.GetText94())?.Value ?? StringTable.GetText121();
                 var ip = HttpContext.Connection.RemoteIpAddress?.ToString();
-                var table = await _queryService.Execute(connectionId, userName, isAdmin, request, user, ip);
+                var table = await _queryService.Execute(connectionId, userId, isAdmin, request, userEmail, ip);
                 var result = new List<Dictionary<string, object?>>();
                 foreach (DataRow row in table.Rows)
                 {

@@ -57,7 +57,7 @@ namespace DbUtil.Api.Controllers
             {
                 // Any failure from the store becomes a 500 whose text ends with the exception
                 // message.
-                return StatusCode(500, new ErrorResponse(StringTable.GetText200() + ex.Message));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse(StringTable.GetText200() + ex.Message));
             }
         }
 
@@ -83,7 +83,7 @@ namespace DbUtil.Api.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new ErrorResponse(StringTable.GetText199() + ex.Message));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse(StringTable.GetText199() + ex.Message));
             }
         }
     }

@@ -75,7 +75,7 @@ public class SchemaController : ControllerBase
         {
             // Any failure, including driver errors, is returned as a 500 whose body is the
             // exception message.
-            return StatusCode(500, new ErrorResponse(ex.Message));
+            return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse(ex.Message));
         }
     }
 
@@ -112,7 +112,7 @@ public class SchemaController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new ErrorResponse(ex.Message));
+            return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse(ex.Message));
         }
     }
 
@@ -148,7 +148,7 @@ public class SchemaController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new ErrorResponse(ex.Message));
+            return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse(ex.Message));
         }
     }
 
@@ -181,7 +181,7 @@ public class SchemaController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new ErrorResponse(ex.Message));
+            return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResponse(ex.Message));
         }
     }
 
