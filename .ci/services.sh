@@ -19,7 +19,11 @@ fi
 # PostgreSQL
 PGV=$(ls /usr/lib/postgresql/*/bin/postgres | sort -V | tail -1 | cut -d/ -f5)
 pg_lsclusters -h | awk '{print $1" "$2}' | grep -qx "$PGV main" || pg_createcluster "$PGV" main >&2
-pg_ctlcluster "$PGV" main start >&2 2>/dev/null || true
+# a machine restored from a snapshot keeps a stopped server's lock files, whose pids may now be taken
+if ! su postgres -c "pg_isready -q -h 127.0.0.1"; then
+   rm -f /var/run/postgresql/.s.PGSQL.*.lock "/var/lib/postgresql/$PGV/main/postmaster.pid"
+   pg_ctlcluster "$PGV" main start >&2
+fi
 for i in $(seq 30); do su postgres -c "pg_isready -q -h 127.0.0.1" && break; sleep 1; done
 su postgres -c "psql -qtc \"SELECT 1 FROM pg_roles WHERE rolname='dbutil'\"" | grep -q 1 \
    || su postgres -c "psql -qc \"CREATE ROLE dbutil LOGIN PASSWORD 'dbutil'\"" >&2
