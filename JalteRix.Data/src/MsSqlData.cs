@@ -38,8 +38,7 @@ public class MsSqlData : IMsSqlData
 
         string normalizedConnectionString = _normalizedConnectionStrings.GetOrAdd(effectiveConnectionString, EnsureTrustServerCertificate);
 
-        try { await _connectionChecks.GetOrAdd(normalizedConnectionString, key => new Lazy<Task>(() => OpenConnectionAsync(key), LazyThreadSafetyMode.ExecutionAndPublication)).Value; }
-        catch { _connectionChecks.TryRemove(normalizedConnectionString, out _); throw; }
+        await _connectionChecks.OpenOnceAsync(normalizedConnectionString, OpenConnectionAsync);
         return await ReadTableAsync(sql, normalizedConnectionString, _readMax);
     }
 

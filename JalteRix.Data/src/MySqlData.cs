@@ -56,10 +56,7 @@ namespace JalteRix.Data
             // Normalization runs after the USE rewrite so the database override is part of the
             // cache key.
             var effective = _toConnectionStringCache.GetOrAdd(connectionString, ToConnectionString);
-            var connectionCheck = _connectionChecks.GetOrAdd(effective,
-                key => new Lazy<Task>(() => OpenConnectionAsync(key), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
-            try { await connectionCheck; }
-            catch { _connectionChecks.TryRemove(effective, out _); throw; }
+            await _connectionChecks.OpenOnceAsync(effective, OpenConnectionAsync);
 
             return await ExecuteReaderAsync(effectiveQuery, effective, _maxRows, _queryTimeoutSeconds, cancellationToken);
         }

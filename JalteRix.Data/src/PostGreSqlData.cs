@@ -29,9 +29,7 @@ namespace JalteRix.Data
         {
             var dsn = _normalizeCache.GetOrAdd(connectionString, Normalize);
 
-            Lazy<Task> lazy = _singleFlight.GetOrAdd(dsn, static x => new Lazy<Task>(() => OpenConnectionAsync(x), LazyThreadSafetyMode.ExecutionAndPublication));
-            try { await lazy.Value; }
-            catch { _singleFlight.TryRemove(dsn, out _); throw; }
+            await _singleFlight.OpenOnceAsync(dsn, OpenConnectionAsync);
             return await QueryRows(sql, dsn, _maxRows, _queryTimeout, ct);
         }
 
